@@ -1,0 +1,197 @@
+using System;
+using System.Collections.Generic;
+using System.Net.NetworkInformation;
+using System.Net.Sockets;
+using System.Threading;
+
+namespace SPFLookup
+{
+    class DNSCache
+    {
+        private static LinkedList<DNSCacheEntry> L = new LinkedList<DNSCacheEntry>();
+        private static Dictionary<String, LinkedListNode<DNSCacheEntry>> H = new Dictionary<string, LinkedListNode<DNSCacheEntry>>();
+        private static object cacheLock = new object();
+
+
+
+        public static readonly bool DNSCacheOn = true;
+
+        public static readonly Int32 DNSTimeOUtDefault = 43200;
+
+        public static readonly int DNSTimeOUt = GetDNSTimeOUtFromReg();
+
+        public static readonly Int32 CacheTimeOutForNullRecordsDefault = 60;
+
+        public static readonly Int32 CacheTimeOutForNullRecords = GetCacheTimeOutForNullRecordsFromReg();
+
+        public static readonly Int32 NullOffset = GetDNSTimeOUtFromReg() - CacheTimeOutForNullRecords;
+
+        public static readonly Int32 CacheLimitDefault = 5000;
+
+        public static readonly Int32 CacheLimit = GetCacheLimitFromReg();
+
+        public static Int32 GetCacheTimeOutForNullRecordsFromReg()
+        {
+            try
+            {
+                RenmeTix.ZenleRenDebugClass.LogMessage(RenmeTix.ZenleRenLogType.kMcLogDebug, "[ZenleRenTxAgent]: GetCacheTimeOutForNullRecordsFromReg called");
+                Microsoft.Win32.RegistryKey hKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(SPFResolver.AntiSpamRegKey, Microsoft.Win32.RegistryKeyPermissionCheck.ReadSubTree);
+                if (hKey == null)
+                    return DNSCache.CacheTimeOutForNullRecordsDefault;
+                Int32 num1 = Convert.ToInt32(hKey.GetValue("CacheTimeOutForNullRecords", DNSCache.CacheTimeOutForNullRecordsDefault));
+                hKey.Close();
+                RenmeTix.ZenleRenDebugClass.LogMessage(RenmeTix.ZenleRenLogType.kMcLogDebug, "[ZenleRenTxAgent]: GetCacheTimeOutForNullRecordsFromReg done");
+                return num1;
+            }
+            catch (Exception ex)
+            {
+                RenmeTix.ZenleRenDebugClass.LogMessage("[ZenleRenTxAgent]: [SPF] GetCacheTimeOutForNullRecordsFromReg Exception (Using default values instead) : + " + ex.ToString());
+                return DNSCache.CacheTimeOutForNullRecordsDefault;
+            }
+        }
+
+        public static Int32 GetCacheLimitFromReg()
+        {
+            try
+            {
+                RenmeTix.ZenleRenDebugClass.LogMessage(RenmeTix.ZenleRenLogType.kMcLogDebug, "[ZenleRenTxAgent]: GetCacheLimitFromReg called");
+                Microsoft.Win32.RegistryKey hKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(SPFResolver.AntiSpamRegKey, Microsoft.Win32.RegistryKeyPermissionCheck.ReadSubTree);
+                if (hKey == null)
+                    return DNSCache.CacheLimitDefault;
+                Int32 num1 = Convert.ToInt32(hKey.GetValue("SPFCacheMaxEntries", DNSCache.CacheLimitDefault));
+                hKey.Close();
+                RenmeTix.ZenleRenDebugClass.LogMessage(RenmeTix.ZenleRenLogType.kMcLogDebug, "[ZenleRenTxAgent]: GetCacheLimitFromReg done");
+                return num1;
+            }
+            catch (Exception ex)
+            {
+                RenmeTix.ZenleRenDebugClass.LogMessage("[ZenleRenTxAgent]: [SPF] GetCacheLimitFromReg Exception (Using default values instead) : + " + ex.ToString());
+                return DNSCache.CacheLimitDefault;
+            }
+        }
+
+        public static Int32 GetDNSTimeOUtFromReg()
+        {
+            try
+            {
+                RenmeTix.ZenleRenDebugClass.LogMessage(RenmeTix.ZenleRenLogType.kMcLogDebug, "[ZenleRenTxAgent]: GetDNSTimeOUtFromReg called");
+                Microsoft.Win32.RegistryKey hKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(SPFResolver.AntiSpamRegKey, Microsoft.Win32.RegistryKeyPermissionCheck.ReadSubTree);
+                if (hKey == null)
+                    return DNSCache.DNSTimeOUtDefault;
+                Int32 num1 = Convert.ToInt32(hKey.GetValue("SPFCacheTimeoutSec", DNSCache.DNSTimeOUtDefault));
+                hKey.Close();
+                RenmeTix.ZenleRenDebugClass.LogMessage(RenmeTix.ZenleRenLogType.kMcLogDebug, "[ZenleRenTxAgent]: GetDNSTimeOUtFromReg done");
+                return num1;
+            }
+            catch (Exception ex)
+            {
+                RenmeTix.ZenleRenDebugClass.LogMessage("[ZenleRenTxAgent]: [SPF] GetDNSTimeOUtFromReg Exception (Using default values instead) : + " + ex.ToString());
+                return DNSCache.DNSTimeOUtDefault;
+            }
+        }
+
+
+
+        public static List<Record> Resolve(string domain, string type = "TXT")
+        {
+            if (DNSCache.DNSCacheOn)
+            {
+                try
+                {
+                    string cacheKey = domain + "+" + type;
+
+                    lock (cacheLock)
+                    {
+
+                        LinkedListNode<DNSCacheEntry> entryNode;
+                        DNSCacheEntry entry;
+                        if (H.TryGetValue(cacheKey, out entryNode))
+                        {
+                            RenmeTix.ZenleRenDebugClass.LogMessage(RenmeTix.ZenleRenLogType.kMcLogDebug, "[ZenleRenTxAgent]: SPF Cache Hit for : " + domain + "(" + type + ")!");
+                            entry = entryNode.Value;
+                            double ts = TimeSpan.FromTicks(DateTime.Now.Ticks - entry.Timestamp).TotalSeconds;
+                            if (ts > DNSTimeOUt)
+                            {
+                                RenmeTix.ZenleRenDebugClass.LogMessage(RenmeTix.ZenleRenLogType.kMcLogDebug, "[ZenleRenTxAgent]: SPF Cache Timeout! Refetching Records...");
+                                L.Remove(entryNode);
+                                List<Record> records = DNSResolver.Resolve(domain, type);
+                                DNSCacheEntry newEntry = new DNSCacheEntry();
+                                newEntry.Domain = domain;
+                                newEntry.Type = type;
+                                if (records == null)
+                                {
+                                    newEntry.Timestamp = DateTime.Now.Ticks - (NullOffset * TimeSpan.TicksPerSecond);
+                                    RenmeTix.ZenleRenDebugClass.LogMessage(RenmeTix.ZenleRenLogType.kMcLogDebug, "[ZenleRenTxAgent]: SPF NULL Record! This record will timeout in " + TimeSpan.FromTicks(newEntry.Timestamp + (TimeSpan.TicksPerSecond * DNSTimeOUt) - DateTime.Now.Ticks).TotalSeconds + " Secs.");
+
+                                }
+                                else
+                                {
+                                    newEntry.Timestamp = DateTime.Now.Ticks;
+                                    RenmeTix.ZenleRenDebugClass.LogMessage(RenmeTix.ZenleRenLogType.kMcLogDebug, "[ZenleRenTxAgent]: SPF NON NULL Record! This record will timeout in " + TimeSpan.FromTicks(newEntry.Timestamp + (TimeSpan.TicksPerSecond * DNSTimeOUt) - DateTime.Now.Ticks).TotalSeconds + " Secs.");
+
+                                }
+                                newEntry.Records = records;
+
+                                H[cacheKey] = L.AddFirst(newEntry);
+                                return records;
+                            }
+                            else
+                            {
+                                L.Remove(entryNode);
+                                H[cacheKey] = L.AddFirst(entry);
+                                return entry.Records;
+                            }
+                        }
+                        else
+                        {
+                            //Not Found in Cache fetch it
+                            List<Record> records = DNSResolver.Resolve(domain, type);
+                            DNSCacheEntry newEntry = new DNSCacheEntry();
+                            newEntry.Domain = domain;
+                            newEntry.Type = type;
+                            if (records == null)
+                            {
+                                newEntry.Timestamp = DateTime.Now.Ticks - (NullOffset * TimeSpan.TicksPerSecond);
+                                RenmeTix.ZenleRenDebugClass.LogMessage(RenmeTix.ZenleRenLogType.kMcLogDebug, "[ZenleRenTxAgent]: SPF NULL Record! This record will timeout in " + TimeSpan.FromTicks(newEntry.Timestamp + (TimeSpan.TicksPerSecond * DNSTimeOUt) - DateTime.Now.Ticks).TotalSeconds + " Secs.");
+
+                            }
+                            else
+                            {
+                                newEntry.Timestamp = DateTime.Now.Ticks;
+                                RenmeTix.ZenleRenDebugClass.LogMessage(RenmeTix.ZenleRenLogType.kMcLogDebug, "[ZenleRenTxAgent]: SPF NON NULL Record! This record will timeout in " + TimeSpan.FromTicks(newEntry.Timestamp + (TimeSpan.TicksPerSecond * DNSTimeOUt) - DateTime.Now.Ticks).TotalSeconds + " Secs.");
+
+                            }
+                            newEntry.Records = records;
+
+                            if (L.Count == DNSCache.CacheLimit)
+                            {
+                                RenmeTix.ZenleRenDebugClass.LogMessage(RenmeTix.ZenleRenLogType.kMcLogDebug, "[ZenleRenTxAgent]: SPF Cache Overflow, Limit: " + CacheLimit.ToString() + " !");
+                                DNSCacheEntry eldest = L.Last.Value;
+                                string eldestKey = eldest.Domain + "+" + eldest.Type;
+                                H.Remove(eldestKey);
+                                L.RemoveLast();
+                            }
+
+                            H[cacheKey] = L.AddFirst(newEntry);
+
+                            return newEntry.Records;
+
+                        }
+
+                    }
+                    
+                }
+                catch (Exception e )
+                {
+                    RenmeTix.ZenleRenDebugClass.LogMessage(RenmeTix.ZenleRenLogType.kMcLogDebug, "[ZenleRenTxAgent]: [SPF] Cache Failure! " + e.ToString());
+                    return DNSResolver.Resolve(domain, type);
+
+                }
+            }
+            else
+            {
+                return DNSResolver.Resolve(domain, type);
+            }
+        }
+    }
+}

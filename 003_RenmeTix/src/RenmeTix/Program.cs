@@ -1,0 +1,9 @@
+namespace RenmeTix
+{
+    class Program
+    {
+        static void Main(string[] args)
+        {
+        }
+    }
+}
