@@ -5,7 +5,6 @@ using Microsoft.Exchange.Data.Transport;
 using Microsoft.Exchange.Data.Transport.Smtp;
 using RenmeTix;
 using System.Net;
-using McComInteropX64;
 using Microsoft.Win32;
 
 namespace ZenleRen.E12Agents.McTxIPAgent

@@ -4,6 +4,7 @@ using System.Net;
 using System.Threading;
 using System.Net.NetworkInformation;
 using System.Net.Sockets;
+using Microsoft.Win32;
 
 namespace SPFLookup
 {
@@ -73,6 +74,23 @@ namespace SPFLookup
         public static HashSet<IPEndPoint> GetDefaultDNSServers()
         {
             HashSet<IPEndPoint> Results = new HashSet<IPEndPoint>();
+
+            // The servers named in SPFDNSServers ("address" or "address:port", separated by ';') come before the adapters'.
+            RegistryKey key = Registry.LocalMachine.OpenSubKey(SPFResolver.AntiSpamRegKey, RegistryKeyPermissionCheck.ReadSubTree);
+            if (key != null)
+            {
+                foreach (string entry in key.GetValue("SPFDNSServers", "").ToString().Split(new char[] { ';' }, StringSplitOptions.RemoveEmptyEntries))
+                {
+                    string[] parts = entry.Trim().Split(':');
+                    Results.Add(new IPEndPoint(IPAddress.Parse(parts[0]), parts.Length > 1 ? Int32.Parse(parts[1]) : DNSStandardPort));
+                }
+                key.Close();
+                if (Results.Count > 0)
+                {
+                    return Results;
+                }
+            }
+
             NetworkInterface[] Infs = NetworkInterface.GetAllNetworkInterfaces();
             foreach (NetworkInterface Adapter in Infs)
             {

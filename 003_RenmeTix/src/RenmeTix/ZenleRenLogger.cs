@@ -330,6 +330,13 @@ namespace RenmeTix
     {
         Info,
         Warning,
-        Critical
+        Critical,
+        Trace,
+        Error,
+        kMcLogDebug,
+        ZenleRenDebug,
+        ZenleRenError,
+        DEBUG_MSG_INFO,
+        ERROR_MSG_ERROR
     }
 }

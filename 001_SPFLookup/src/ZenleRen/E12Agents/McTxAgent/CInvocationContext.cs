@@ -13,12 +13,8 @@ namespace ZenleRen.E12Agents.McTxAgent
 	using Microsoft.Exchange.Data.Transport.Smtp;
 	using Microsoft.Exchange.Data.Transport.Routing;
 
-    using IMCOMIDL;
-    using MxMSMailClasses;
     using RenmeTix;
     using SPFLookup;
-
-	using ComProxy = McProxyComInterop.ComProxy;
 
 	// This class is shared natively and by managed code between invocations of the
 	// same mail item
@@ -409,6 +405,20 @@ namespace ZenleRen.E12Agents.McTxAgent
 		void IMcProxyCallback.GetArrivalTime(ref int nYear, ref int nMonth, ref int nDay, ref int nHour, ref int nMin, ref int nSec)//ASnD
 		{
 			ZenleRenDebugClass.LogMessage(ZenleRenLogType.DEBUG_MSG_INFO, "Calling GetArrivalTime");
+			try
+			{
+				DateTime dtArrivalTime = m_mailItem.DateTimeReceived;
+				nYear = dtArrivalTime.Year;
+				nMonth = dtArrivalTime.Month;
+				nDay = dtArrivalTime.Day;
+				nHour = dtArrivalTime.Hour;
+				nMin = dtArrivalTime.Minute;
+				nSec = dtArrivalTime.Second;
+			}
+			catch (Exception ex)
+			{
+				ZenleRenDebugClass.LogMessage(ZenleRenLogType.ERROR_MSG_ERROR, "GetArrivalTime : " + ex.ToString());
+			}
 		}
 
 		void IMcProxyCallback.CheckFilters(ref Int16 nFilters)//ASnD + Integ got added
