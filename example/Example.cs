@@ -10,6 +10,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Threading;
 using Microsoft.Exchange.Data.Transport;
 using Microsoft.Exchange.Data.Transport.Routing;
 using Microsoft.Exchange.Data.Transport.Smtp;
@@ -21,6 +22,8 @@ static class Example
     // The callers of ComProxy's mail overloads are not in this code; any filter but McIPREPUTATION marks a mail.
     const short AntispamFilter = 1;
     const short AntivirusFilter = 2;
+    // The server answers on a thread of its own; Exchange waits for the agent as long as this.
+    const int ServerWaitMS = 10000;
 
     static int Main(string[] args)
     {
@@ -52,6 +55,7 @@ static class Example
         SmtpReceiveAgent agent = factory.CreateAgent(new SmtpServer(ParseList(allow), ParseList(deny)));
         ConnectEventSource source = new ConnectEventSource();
         agent.RaiseConnect(source, new ConnectEventArgs(new SmtpSession(ip, external)));
+        SpinWait.SpinUntil(() => agent.AsyncContext != null && agent.AsyncContext.Completed, ServerWaitMS);
         Console.WriteLine(source.Disconnected ? "connection dropped"
             : source.Rejected != null ? "connection rejected: " + source.Rejected
             : "connection let through");
@@ -61,22 +65,22 @@ static class Example
     static void Mail(MailItem mail, string ipOrAv)
     {
         ComProxy proxy = new ComProxy(ScanServer.ScanServer.Clsid);
-        bool completed = false;
-        ComProxy.AsyncCompletionCallback done = () => completed = true;
+        ManualResetEvent completed = new ManualResetEvent(false);
+        ComProxy.AsyncCompletionCallback done = () => completed.Set();
+        CategorizedMessageEventSource avSource = new CategorizedMessageEventSource();
+        ReceiveMessageEventSource source = new ReceiveMessageEventSource();
+        Console.WriteLine("ComProxy.Invoke returned " + (ipOrAv == "av" ? proxy.Invoke(done, mail, avSource, AntivirusFilter)
+            : proxy.Invoke(done, mail, source, ipOrAv, AntispamFilter)));
+        Console.WriteLine("async completion called: " + completed.WaitOne(ServerWaitMS));
         if (ipOrAv == "av")
         {
-            CategorizedMessageEventSource source = new CategorizedMessageEventSource();
-            Console.WriteLine("ComProxy.Invoke returned " + proxy.Invoke(done, mail, source, AntivirusFilter));
-            Console.WriteLine(source.Deleted ? "mail deleted" : "mail kept");
+            Console.WriteLine(avSource.Deleted ? "mail deleted" : "mail kept");
         }
         else
         {
-            ReceiveMessageEventSource source = new ReceiveMessageEventSource();
-            Console.WriteLine("ComProxy.Invoke returned " + proxy.Invoke(done, mail, source, ipOrAv, AntispamFilter));
             Console.WriteLine(source.Rejected != null ? "mail rejected: " + source.Rejected : "mail accepted");
             Console.WriteLine(source.Disconnected ? "connection dropped" : "connection kept");
         }
-        Console.WriteLine("async completion called: " + completed);
         Console.WriteLine("recipients: " + string.Join(", ", mail.Recipients.Select(recipient => recipient.Address.ToString())));
         Console.WriteLine("header block:");
         using (StreamReader reader = new StreamReader(mail.GetMimeReadStream()))

@@ -31,10 +31,11 @@ public class ComProxyTests
     internal static string Antispam(MailItem mail, ReceiveMessageEventSource source, string ip)
     {
         bool completed = false;
-        string printed = ScanServerFixture.Printed(() =>
-            Assert.Equal(0, new ComProxy(ScanServer.ScanServer.Clsid).Invoke(() => completed = true, mail, source, ip, AntispamFilter)));
-        Assert.True(completed);
-        return printed;
+        return ScanServerFixture.Printed(() =>
+        {
+            Assert.Equal(0, new ComProxy(ScanServer.ScanServer.Clsid).Invoke(() => completed = true, mail, source, ip, AntispamFilter));
+            ScanServerFixture.WaitFor(() => completed);
+        });
     }
 
     [Fact]
@@ -63,11 +64,13 @@ public class ComProxyTests
     }
 
     [Fact]
-    public void WriteRuleReplacesTheMail()
+    public void WriteRulesReplaceTheMailChunkByChunk()
     {
-        server.Rules("* Write Subject: replaced");
+        server.Rules("* Write Subject: rep", "* Write laced");
         MailItem mail = new MailItem("mail.eml");
-        Antispam(mail, new ReceiveMessageEventSource(), "203.0.113.9");
+        string printed = Antispam(mail, new ReceiveMessageEventSource(), "203.0.113.9");
+        Assert.Contains("Write 12 of 12 bytes", printed);
+        Assert.Contains("Write 5 of 5 bytes", printed);
         Assert.Equal("Subject: replaced", HeaderBlock(mail).Trim());
     }
 
@@ -76,7 +79,9 @@ public class ComProxyTests
     {
         server.Rules("* DeleteMail");
         CategorizedMessageEventSource source = new CategorizedMessageEventSource();
-        Assert.Equal(0, new ComProxy(ScanServer.ScanServer.Clsid).Invoke(() => { }, new MailItem("mail.eml"), source, AntivirusFilter));
+        bool completed = false;
+        Assert.Equal(0, new ComProxy(ScanServer.ScanServer.Clsid).Invoke(() => completed = true, new MailItem("mail.eml"), source, AntivirusFilter));
+        ScanServerFixture.WaitFor(() => completed);
         Assert.True(source.Deleted);
     }
 

@@ -19,20 +19,28 @@ public class IPAgentTests
     }
 
     // Raises OnConnect as Exchange does, through the real factory and agent.
-    internal static string Connect(string ip, bool external = true, string allow = "", string deny = "")
+    internal static string Connect(string ip, bool external = true, string allow = "", string deny = "",
+        PermissionCheckResults permission = PermissionCheckResults.Undefined)
     {
-        SmtpReceiveAgent agent = new ZenleRenTxIPAgentFactory().CreateAgent(new SmtpServer(
-            allow.Split(',').Where(a => a != "").Select(IPAddress.Parse), deny.Split(',').Where(a => a != "").Select(IPAddress.Parse)));
+        SmtpServer smtpServer = new SmtpServer(
+            allow.Split(',').Where(a => a != "").Select(IPAddress.Parse), deny.Split(',').Where(a => a != "").Select(IPAddress.Parse));
+        if (permission != PermissionCheckResults.Undefined)
+        {
+            smtpServer.IPPermission.Set(IPAddress.Parse(ip), permission);
+        }
+        SmtpReceiveAgent agent = new ZenleRenTxIPAgentFactory().CreateAgent(smtpServer);
         ConnectEventSource source = new ConnectEventSource();
         agent.RaiseConnect(source, new ConnectEventArgs(new SmtpSession(IPAddress.Parse(ip), external)));
-        Assert.True(agent.AsyncContext.Completed);
+        ScanServerFixture.WaitFor(() => agent.AsyncContext.Completed);
         return source.Disconnected ? "dropped" : source.Rejected != null ? "rejected " + source.Rejected : "passed";
     }
 
     [Fact]
-    public void ServerDenyListDropsAndAllowListPassesUnfiltered()
+    public void ServerDenialsDropAndAllowListPassesUnfiltered()
     {
         Assert.Equal("dropped", Connect("203.0.113.5", deny: "203.0.113.5"));
+        Assert.Equal("dropped", Connect("203.0.113.5", permission: PermissionCheckResults.AdministratorDeny));
+        Assert.Equal("dropped", Connect("203.0.113.5", permission: PermissionCheckResults.MachineDeny));
         Assert.Equal("passed", Connect("203.0.113.5", allow: "203.0.113.5"));
     }
 

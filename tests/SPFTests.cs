@@ -9,7 +9,7 @@ using SPFLookup;
 using Xunit;
 
 // dnsmasq on a loopback port serves dnsmasq.conf's records; SPFDNSServers points the resolver at it
-// before the first lookup, and IPWhiteList names 10.20.30.* before the resolver first reads it.
+// before the first lookup, and IPWhiteList names 10.20.30.* and 198.51.100.9 before the resolver first reads it.
 public class DnsFixture : IDisposable
 {
     private readonly Process dnsmasq;
@@ -27,7 +27,7 @@ public class DnsFixture : IDisposable
         }
         ScanServerFixture.SetValue(SPFResolver.AntiSpamRegKey, "SPFDNSServers", Server);
         ScanServerFixture.SetValue(SPFResolver.AntiSpamRegKey, "SPFDNSTimeoutMS", 300);
-        ScanServerFixture.SetValue(McConstClass.SYSTEMSTATE_REG_KEY_FULL, "IPWhiteList", "10.20.30.*");
+        ScanServerFixture.SetValue(McConstClass.SYSTEMSTATE_REG_KEY_FULL, "IPWhiteList", "10.20.30.*;198.51.100.9");
     }
 
     public static int FreePort()
@@ -95,6 +95,8 @@ public class SPFTests : IClassFixture<DnsFixture>
     [InlineData("ip4.test", "198.51.100.7", "pass")]
     [InlineData("ip4.test", "198.51.100.8", "fail")]
     [InlineData("ip4.test", "10.20.30.40", "neutral")]
+    [InlineData("ip4.test", "198.51.100.9", "neutral")]
+    [InlineData("ip4.test", "198.51.100.90", "fail")]
     [InlineData("ip6.test", "2001:db8:5::1", "pass")]
     [InlineData("ip6.test", "2001:dc8::1", "pass")]
     [InlineData("ip6.test", "2001:dc8::2", "softfail")]

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Threading;
 using Microsoft.Win32;
 using Xunit;
 
@@ -40,6 +41,12 @@ public class ScanServerFixture : IDisposable
             Console.SetOut(console);
         }
         return printed.ToString();
+    }
+
+    // The server answers on a thread of its own; what it did shows once it has called AsyncCompletion.
+    public static void WaitFor(Func<bool> completed)
+    {
+        Assert.True(SpinWait.SpinUntil(completed, 10000));
     }
 
     public static void SetValue(string key, string name, object value)

@@ -96,6 +96,7 @@ namespace ZenleRen.E12Agents.McTxIPAgent
         public void OnConnectHandler(ConnectEventSource source, ConnectEventArgs eoCArgs)
         {
             RenmeTix.ZenleRenDebugClass.LogMessage(RenmeTix.ZenleRenLogType.ZenleRenDebug, "[ZenleRenTxIPAgent]: OnConnectHandler called");
+            Boolean isHandedToServer = false;   // once the server has the connection, its AsyncCompletion completes the async context
             try
             {
                 if (source == null)
@@ -138,11 +139,13 @@ namespace ZenleRen.E12Agents.McTxIPAgent
                             else if (smtpPermission == PermissionCheckResults.AdministratorDeny)
                             {
                                 RenmeTix.ZenleRenDebugClass.LogMessage(RenmeTix.ZenleRenLogType.ZenleRenDebug, "[ZenleRenTxIPAgent]: block this session, as this mail is from a denied AdministratorDeny IP addr ");
+                                source.Disconnect();
                                 return;
                             }
                             else if (smtpPermission == PermissionCheckResults.MachineDeny)
                             {
                                 RenmeTix.ZenleRenDebugClass.LogMessage(RenmeTix.ZenleRenLogType.ZenleRenDebug, "[ZenleRenTxIPAgent]: block this session, as this mail is from a denied MachineDeny IP addr ");
+                                source.Disconnect();
                                 return;
                             }
                             else if (smtpPermission == PermissionCheckResults.Undefined)
@@ -170,7 +173,7 @@ namespace ZenleRen.E12Agents.McTxIPAgent
                             if (comProxy != null)
                             {
                                 RenmeTix.ZenleRenDebugClass.LogMessage(RenmeTix.ZenleRenLogType.ZenleRenDebug, "[ZenleRenTxIPAgent]: Invoking IP reputation");
-                                comProxy.Invoke(m_comServiceCompletedCallback, eoCArgs.SmtpSession, source, LegitIP.ToString(), (Int16)McScanFilter.McIPREPUTATION);
+                                isHandedToServer = comProxy.Invoke(m_comServiceCompletedCallback, eoCArgs.SmtpSession, source, LegitIP.ToString(), (Int16)McScanFilter.McIPREPUTATION) != -1;
                             }
                             else
                             {
@@ -202,7 +205,10 @@ namespace ZenleRen.E12Agents.McTxIPAgent
             }
             finally
             {
-                ComAsyncCallback();
+                if (!isHandedToServer)
+                {
+                    ComAsyncCallback();
+                }
             }
         }
 

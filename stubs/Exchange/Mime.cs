@@ -34,10 +34,10 @@ namespace Microsoft.Exchange.Data.Transport.Email
             get { return new EmailRecipient(mime.From.Mailboxes.FirstOrDefault()); }
         }
 
-        // The Sender header, or From where the mail has none.
+        // The Sender header; null where the mail has none.
         public EmailRecipient Sender
         {
-            get { return mime.Sender == null ? From : new EmailRecipient(mime.Sender); }
+            get { return mime.Sender == null ? null : new EmailRecipient(mime.Sender); }
         }
     }
 

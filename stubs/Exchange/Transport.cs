@@ -22,22 +22,30 @@ namespace Microsoft.Exchange.Data.Transport
 
     public class IPPermission
     {
-        private readonly List<IPAddress> allowList;
-        private readonly List<IPAddress> denyList;
+        private readonly Dictionary<IPAddress, Smtp.PermissionCheckResults> results = new Dictionary<IPAddress, Smtp.PermissionCheckResults>();
 
         internal IPPermission(IEnumerable<IPAddress> allowList, IEnumerable<IPAddress> denyList)
         {
-            this.allowList = allowList.ToList();
-            this.denyList = denyList.ToList();
+            foreach (IPAddress address in allowList)
+            {
+                results[address] = Smtp.PermissionCheckResults.Allowed;
+            }
+            foreach (IPAddress address in denyList)
+            {
+                results[address] = Smtp.PermissionCheckResults.DenyAccess;
+            }
+        }
+
+        // For the host: gives an address a result of its own, such as AdministratorDeny or MachineDeny.
+        public void Set(IPAddress address, Smtp.PermissionCheckResults result)
+        {
+            results[address] = result;
         }
 
         public Smtp.PermissionCheckResults Check(IPAddress address)
         {
-            if (denyList.Contains(address))
-            {
-                return Smtp.PermissionCheckResults.DenyAccess;
-            }
-            return allowList.Contains(address) ? Smtp.PermissionCheckResults.Allowed : Smtp.PermissionCheckResults.Undefined;
+            Smtp.PermissionCheckResults result;
+            return results.TryGetValue(address, out result) ? result : Smtp.PermissionCheckResults.Undefined;
         }
     }
 

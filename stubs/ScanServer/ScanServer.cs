@@ -1,7 +1,8 @@
 // Stand-in for the COM scanning server (an engine that is not rebuilt), written for this repository. It
 // registers itself for the server's class id with the ole32 stand-in, as a COM server registers its class.
-// Each ComAsyncInvoke gathers what the agent hands it through IMcProxyCallback and the context's IStream,
-// then answers from its rules file, read anew at each call: one rule a line, "<text> <callback> [argument]".
+// Each ComAsyncInvoke returns at once and, on a thread of its own, gathers what the agent hands it through
+// IMcProxyCallback and the context's IStream, answers from its rules file and ends with AsyncCompletion.
+// The rules file is read anew at each call: one rule a line, "<text> <callback> [argument]".
 // A rule applies when its text is * or occurs in the client IP, the sender, a recipient, the subject or
 // the mail's text; it calls the IMcProxyCallback method of that name, or, for Write, writes the argument
 // through IStream.Write. It prints each call and what came back.
@@ -13,6 +14,7 @@ using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Runtime.InteropServices.ComTypes;
 using System.Text;
+using System.Threading;
 using ZenleRen.E12Agents.McTxAgent;
 
 namespace ScanServer
@@ -44,6 +46,30 @@ namespace ScanServer
 
         public int ComAsyncInvoke(IMcProxyCallback callback)
         {
+            ThreadPool.QueueUserWorkItem(state =>
+            {
+                try
+                {
+                    try
+                    {
+                        Scan(callback);
+                    }
+                    finally
+                    {
+                        Console.WriteLine("server: AsyncCompletion");
+                        callback.AsyncCompletion();
+                    }
+                }
+                catch (Exception ex)
+                {
+                    Console.WriteLine("server: " + ex.GetBaseException().Message);
+                }
+            });
+            return 0;
+        }
+
+        private void Scan(IMcProxyCallback callback)
+        {
             short filters = 0;
             callback.CheckFilters(ref filters);
             string ip = "";
@@ -62,9 +88,6 @@ namespace ScanServer
                     Call(callback, rule[1], rule.Length > 2 ? rule[2] : "");
                 }
             }
-            Console.WriteLine("server: AsyncCompletion");
-            callback.AsyncCompletion();
-            return 0;
         }
 
         private static IEnumerable<string> ReadMail(IMcProxyCallback callback)
@@ -110,8 +133,10 @@ namespace ScanServer
             if (name == "Write")
             {
                 byte[] data = Encoding.ASCII.GetBytes(argument);
-                ((IStream)callback).Write(data, data.Length, IntPtr.Zero);
-                Console.WriteLine("server: Write " + data.Length + " bytes");
+                IntPtr written = Marshal.AllocHGlobal(sizeof(int));
+                ((IStream)callback).Write(data, data.Length, written);
+                Console.WriteLine("server: Write " + Marshal.ReadInt32(written) + " of " + data.Length + " bytes");
+                Marshal.FreeHGlobal(written);
                 return;
             }
             MethodInfo method = typeof(IMcProxyCallback).GetMethod(name);

@@ -38,8 +38,9 @@ namespace SPFLookup
                 Microsoft.Win32.RegistryKey hKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(SPFResolver.AntiSpamRegKey, Microsoft.Win32.RegistryKeyPermissionCheck.ReadSubTree);
                 if (hKey == null)
                     return DNSCache.CacheTimeOutForNullRecordsDefault;
-                Int32 num1 = Convert.ToInt32(hKey.GetValue("CacheTimeOutForNullRecords", DNSCache.CacheTimeOutForNullRecordsDefault));
+                object value = hKey.GetValue("CacheTimeOutForNullRecords", DNSCache.CacheTimeOutForNullRecordsDefault);
                 hKey.Close();
+                Int32 num1 = Convert.ToInt32(value);
                 RenmeTix.ZenleRenDebugClass.LogMessage(RenmeTix.ZenleRenLogType.kMcLogDebug, "[ZenleRenTxAgent]: GetCacheTimeOutForNullRecordsFromReg done");
                 return num1;
             }
@@ -58,8 +59,9 @@ namespace SPFLookup
                 Microsoft.Win32.RegistryKey hKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(SPFResolver.AntiSpamRegKey, Microsoft.Win32.RegistryKeyPermissionCheck.ReadSubTree);
                 if (hKey == null)
                     return DNSCache.CacheLimitDefault;
-                Int32 num1 = Convert.ToInt32(hKey.GetValue("SPFCacheMaxEntries", DNSCache.CacheLimitDefault));
+                object value = hKey.GetValue("SPFCacheMaxEntries", DNSCache.CacheLimitDefault);
                 hKey.Close();
+                Int32 num1 = Convert.ToInt32(value);
                 RenmeTix.ZenleRenDebugClass.LogMessage(RenmeTix.ZenleRenLogType.kMcLogDebug, "[ZenleRenTxAgent]: GetCacheLimitFromReg done");
                 return num1;
             }
@@ -78,8 +80,9 @@ namespace SPFLookup
                 Microsoft.Win32.RegistryKey hKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(SPFResolver.AntiSpamRegKey, Microsoft.Win32.RegistryKeyPermissionCheck.ReadSubTree);
                 if (hKey == null)
                     return DNSCache.DNSTimeOUtDefault;
-                Int32 num1 = Convert.ToInt32(hKey.GetValue("SPFCacheTimeoutSec", DNSCache.DNSTimeOUtDefault));
+                object value = hKey.GetValue("SPFCacheTimeoutSec", DNSCache.DNSTimeOUtDefault);
                 hKey.Close();
+                Int32 num1 = Convert.ToInt32(value);
                 RenmeTix.ZenleRenDebugClass.LogMessage(RenmeTix.ZenleRenLogType.kMcLogDebug, "[ZenleRenTxAgent]: GetDNSTimeOUtFromReg done");
                 return num1;
             }
@@ -114,6 +117,7 @@ namespace SPFLookup
                             {
                                 RenmeTix.ZenleRenDebugClass.LogMessage(RenmeTix.ZenleRenLogType.kMcLogDebug, "[ZenleRenTxAgent]: SPF Cache Timeout! Refetching Records...");
                                 L.Remove(entryNode);
+                                H.Remove(cacheKey);
                                 List<Record> records = DNSResolver.Resolve(domain, type);
                                 DNSCacheEntry newEntry = new DNSCacheEntry();
                                 newEntry.Domain = domain;

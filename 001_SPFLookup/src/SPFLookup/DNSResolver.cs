@@ -34,9 +34,11 @@ namespace SPFLookup
                     return DNSTimeOutMSDefault;
                 }
 
-                int SPFDNSTimeoutMS = Convert.ToInt32(key.GetValue("SPFDNSTimeoutMS", DNSTimeOutMSDefault));
+                object SPFDNSTimeoutValue = key.GetValue("SPFDNSTimeoutMS", DNSTimeOutMSDefault);
                 
                 key.Close();
+
+                int SPFDNSTimeoutMS = Convert.ToInt32(SPFDNSTimeoutValue);
 
                 ZenleRenDebugClass.LogMessage(ZenleRenLogType.Info, "[ZenleRenTxAgent]: GetDNSTimeOutMSFromReg done");
 

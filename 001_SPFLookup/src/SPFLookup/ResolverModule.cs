@@ -32,8 +32,9 @@ namespace SPFLookup
                 {
                     return SPFMaxTimeDefault;
                 }
-                int rValue = Convert.ToInt32( rKey.GetValue("SPFMaxTimeSec", SPFMaxTimeDefault));                
+                object rValueObject = rKey.GetValue("SPFMaxTimeSec", SPFMaxTimeDefault);
                 rKey.Close();
+                int rValue = Convert.ToInt32(rValueObject);
                 ZenleRenDebugClass.LogMessage(ZenleRenLogType.Trace, "[ZenleRenTxAgent]: GetSPFMaxTimeFromReg done");
                 return rValue;
             }
@@ -87,7 +88,8 @@ namespace SPFLookup
                 if (item.Length > 0)
                 {
                     var splitAt = item.Split('*')[0];
-                    whiteList[splitAt] = true; ;
+                    // The value tells whether the entry is a prefix (ends in *) or a whole address.
+                    whiteList[splitAt] = item.Contains("*") || whiteList.ContainsKey(splitAt) && whiteList[splitAt];
 
                     if (splitAt.Length < minLengthInWhiteList)
                         minLengthInWhiteList = splitAt.Length;
@@ -131,10 +133,12 @@ namespace SPFLookup
             try
             {
                 UpdateWhiteList();   //This function will update the whitelist only when the timeout has happened
+                string wholeIPAddr = originatingIPAddr;
+                lock (whiteListLock)
                 while (originatingIPAddr.Length >= minLengthInWhiteList)
                 {
                     bool val;
-                    if (whiteList.TryGetValue(originatingIPAddr, out val))
+                    if (whiteList.TryGetValue(originatingIPAddr, out val) && (val || originatingIPAddr == wholeIPAddr))
                     {
                         return true;
                     }                    
@@ -313,7 +317,7 @@ namespace SPFLookup
                         domainAt = value;
                         string res;
                         res = CheckHostR(SW, lastExternalIP, domainAt, sender);
-                        return res;
+                        return (res == "none") ? "permerror" : res;
                     }
                     default:
                     {

@@ -268,10 +268,11 @@ namespace RenmeTix
             {
                 lock (m_CriticalSection)
                 {
-                    m_strLogFileFolderAlone = GetMERPath();
-                    if (m_strLogFileFolderAlone == null || m_strLogFileFolderAlone.Length == 0)
+                    // Without a merpath the folder that the static constructor chose stays.
+                    string strMerPath = GetMERPath();
+                    if (strMerPath != null && strMerPath.Length != 0)
                     {
-                        return false;
+                        m_strLogFileFolderAlone = strMerPath;
                     }
 
                     m_strLogFileFullPath = m_strLogFileFolderAlone + m_strLogFileNameAloneWithExtn;

@@ -160,8 +160,17 @@ namespace ZenleRen.E12Agents.McTxAgent
 			{
 				try
 				{
-					m_asyncComplete();
-					m_asyncComplete = null; // We can only do this once, prevent any more useless calls
+					// The server is done with the mail: close its streams; what it wrote becomes the mail.
+					try
+					{
+						if (m_mimeStream != null) m_mimeStream.Close();
+						if (m_mimeWriteStream != null) m_mimeWriteStream.Close();
+					}
+					finally
+					{
+						m_asyncComplete();
+						m_asyncComplete = null; // We can only do this once, prevent any more useless calls
+					}
 				}
 				catch (Exception ex)
 				{
@@ -362,7 +371,7 @@ namespace ZenleRen.E12Agents.McTxAgent
 			ZenleRenDebugClass.LogMessage(ZenleRenLogType.DEBUG_MSG_INFO, "Calling GetSenderAddr");
 			try
 			{
-				strAddress = m_mailItem.Message.Sender.SmtpAddress;
+				strAddress = (m_mailItem.Message.Sender ?? m_mailItem.Message.From).SmtpAddress;
 			}
 			catch (Exception ex)
 			{
@@ -468,7 +477,7 @@ namespace ZenleRen.E12Agents.McTxAgent
 				strSubject = m_mailItem.Message.Subject;
 				ZenleRenDebugClass.LogMessage(ZenleRenLogType.DEBUG_MSG_INFO, "Subject1     : " + strSubject);
 
-				strSenderAddr = m_mailItem.Message.Sender.SmtpAddress;
+				strSenderAddr = (m_mailItem.Message.Sender ?? m_mailItem.Message.From).SmtpAddress;
 				ZenleRenDebugClass.LogMessage(ZenleRenLogType.DEBUG_MSG_INFO, "Sender Addr1 : " + strSenderAddr);
 
 				nRecipientCount = m_mailItem.Recipients.Count;
@@ -497,7 +506,7 @@ namespace ZenleRen.E12Agents.McTxAgent
 				ZenleRenDebugClass.LogMessage(ZenleRenLogType.DEBUG_MSG_INFO, "Orig Domain : " + m_mailItem.OriginatingDomain);
 				ZenleRenDebugClass.LogMessage(ZenleRenLogType.DEBUG_MSG_INFO, "Sender IP   : " + m_szIPAddress);
 				ZenleRenDebugClass.LogMessage(ZenleRenLogType.DEBUG_MSG_INFO, "Subject     : " + m_mailItem.Message.Subject);
-				ZenleRenDebugClass.LogMessage(ZenleRenLogType.DEBUG_MSG_INFO, "Sender Addr : " + m_mailItem.Message.Sender.SmtpAddress);
+				ZenleRenDebugClass.LogMessage(ZenleRenLogType.DEBUG_MSG_INFO, "Sender Addr : " + (m_mailItem.Message.Sender ?? m_mailItem.Message.From).SmtpAddress);
 				foreach (EnvelopeRecipient rcpt in m_mailItem.Recipients)
 				{
 					ZenleRenDebugClass.LogMessage(ZenleRenLogType.DEBUG_MSG_INFO, "Rcpt Addr   : " + rcpt.Address.ToString());
@@ -612,7 +621,7 @@ namespace ZenleRen.E12Agents.McTxAgent
 
 				while (nTotalCopied < cb)
 				{
-					nRead = m_mimeStream.Read(data, 0, nToRead);
+					nRead = m_mimeStream.Read(data, 0, (int)Math.Min(nToRead, cb - nTotalCopied));
 					if (nRead == 0)
 					{
 						break;
@@ -720,7 +729,8 @@ namespace ZenleRen.E12Agents.McTxAgent
             try
             {
                 ZenleRenDebugClass.LogMessage(ZenleRenLogType.DEBUG_MSG_INFO, "Get the mime stream via");
-                Stream writer = m_mailItem.GetMimeWriteStream();
+                // One stream takes every chunk; AsyncCompletion closes it.
+                Stream writer = m_mimeWriteStream ?? (m_mimeWriteStream = m_mailItem.GetMimeWriteStream());
                 if (writer == null)
                 {
                     ZenleRenDebugClass.LogMessage(ZenleRenLogType.ERROR_MSG_ERROR, "Get the NULL mime stream for writing");
@@ -731,9 +741,7 @@ namespace ZenleRen.E12Agents.McTxAgent
 
                     writer.Write(pv, 0, cb);
 
-                    ZenleRenDebugClass.LogMessage(ZenleRenLogType.DEBUG_MSG_INFO, "Stream written, close the stream");
-                    writer.Close();
-                    ZenleRenDebugClass.LogMessage(ZenleRenLogType.DEBUG_MSG_INFO, "Stream closed");
+                    ZenleRenDebugClass.LogMessage(ZenleRenLogType.DEBUG_MSG_INFO, "Stream written");
                 }
             }
             catch (NullReferenceException ix)
@@ -742,6 +750,7 @@ namespace ZenleRen.E12Agents.McTxAgent
                 ZenleRenDebugClass.LogMessage(ZenleRenLogType.ERROR_MSG_ERROR, msg);
                 ZenleRenDebugClass.LogMessage(ZenleRenLogType.ERROR_MSG_ERROR, "NullReferenceException in IStream.Write");
                 ZenleRenDebugClass.LogMessage(ZenleRenLogType.ERROR_MSG_ERROR, ix.Message);
+                throw;
             }
             catch (Exception ex)
             {
@@ -749,12 +758,13 @@ namespace ZenleRen.E12Agents.McTxAgent
                 ZenleRenDebugClass.LogMessage(ZenleRenLogType.ERROR_MSG_ERROR, msg);
                 ZenleRenDebugClass.LogMessage(ZenleRenLogType.ERROR_MSG_ERROR, "Exception in IStream.Write");
                 ZenleRenDebugClass.LogMessage(ZenleRenLogType.ERROR_MSG_ERROR, ex.Message);
+                throw;
             }
             ZenleRenDebugClass.LogMessage(ZenleRenLogType.DEBUG_MSG_INFO, "Stream operation done");
 
             if(pcbWritten != IntPtr.Zero)
             {
-                int ncbLenToWrite = 0;
+                int ncbLenToWrite = (m_mimeWriteStream == null) ? 0 : cb;
                 ZenleRenDebugClass.LogMessage(ZenleRenLogType.DEBUG_MSG_INFO, "Write length");
                 Marshal.WriteInt32(pcbWritten, ncbLenToWrite);
                 ZenleRenDebugClass.LogMessage(ZenleRenLogType.DEBUG_MSG_INFO, "length written");
@@ -767,6 +777,7 @@ namespace ZenleRen.E12Agents.McTxAgent
 		// Data members
 		private short m_nFiltertoApply;
 		private Stream m_mimeStream = null;
+		private Stream m_mimeWriteStream = null;
 
 		private MailItem m_mailItem;
 
