@@ -29,6 +29,7 @@ namespace ZenleRen.E12Agents.McTxIPAgent
             }
             catch (Exception ex)
             {
+                ZenleRenDebugClass.LogMessage(ZenleRenLogType.ZenleRenError, "[ZenleRenTxIPAgentFactory]: ComProxy exception =" + ex.ToString());
             }
         }
 

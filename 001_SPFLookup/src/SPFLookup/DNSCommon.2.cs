@@ -27,6 +27,7 @@ namespace SPFLookup
         };
 
         private static Int64 _TxID = 0;
+        private static readonly object _TxIDLock = new object();   // the check, the update and the read of _TxID go as one step
         public static Int64 MaxExternalDNS
         {
             get
@@ -42,15 +43,18 @@ namespace SPFLookup
         {
             get
             {
-                if (_TxID == ushort.MaxValue)
+                lock (_TxIDLock)
                 {
-                    Interlocked.Exchange(ref _TxID, 0);
+                    if (_TxID == ushort.MaxValue)
+                    {
+                        Interlocked.Exchange(ref _TxID, 0);
+                    }
+                    else
+                    {
+                        Interlocked.Increment(ref _TxID);
+                    }
+                    return ((ushort)_TxID);
                 }
-                else
-                {
-                    Interlocked.Increment(ref _TxID);
-                }
-                return ((ushort)_TxID);
             }
         }
 
@@ -79,12 +83,13 @@ namespace SPFLookup
             RegistryKey key = Registry.LocalMachine.OpenSubKey(SPFResolver.AntiSpamRegKey, RegistryKeyPermissionCheck.ReadSubTree);
             if (key != null)
             {
-                foreach (string entry in key.GetValue("SPFDNSServers", "").ToString().Split(new char[] { ';' }, StringSplitOptions.RemoveEmptyEntries))
+                string servers = key.GetValue("SPFDNSServers", "").ToString();
+                key.Close();
+                foreach (string entry in servers.Split(new char[] { ';' }, StringSplitOptions.RemoveEmptyEntries))
                 {
                     string[] parts = entry.Trim().Split(':');
                     Results.Add(new IPEndPoint(IPAddress.Parse(parts[0]), parts.Length > 1 ? Int32.Parse(parts[1]) : DNSStandardPort));
                 }
-                key.Close();
                 if (Results.Count > 0)
                 {
                     return Results;
