@@ -1,196 +1,191 @@
 using System;
 using System.Collections.Generic;
-using System.Linq;
-using System.Text;
-using System.Security.AccessControl;
-using System.Security;
+using System.Net;
+using System.Threading;
+using System.Net.NetworkInformation;
+using System.Net.Sockets;
 using Microsoft.Win32;
 
 namespace SPFLookup
 {
-    public class DNSMessageHeader
+    public static class DNSCommon
     {
-        private UInt16	TxId;
-        public DNSMessageHeaderFlags Flags;
-        private UInt16	qrcd;
-        private UInt16	arcd;
-        private UInt16	AuthRRC;
-        private UInt16 AddRRC;
-
-        public void UpdateTxID()
+        public static readonly Dictionary<string, UInt16> DNSTypeDef = new Dictionary<string, ushort>()
         {
-            TxId = DNSCommon.GetNextTxId;
-        }
-
-        public UInt16 QRCD
-        {
-            get
-            {
-                return this.qrcd;
-            }
-            set
-            {
-                this.qrcd = value;
-            }
-        }
-
-        public UInt16 ARCD
-        {
-            get
-            {
-                return this.arcd;
-            }
-            set
-            {
-                this.arcd = value;
-            }
-        }
-
-        public DNSMessageHeader(byte[] responseBytes, ref UInt32 position)
-        {
-            TxId = ByteOpCommon.GetUInt16(responseBytes, ref position);    
-            Flags = new DNSMessageHeaderFlags(ByteOpCommon.GetUInt16(responseBytes, ref position));
-            QRCD = ByteOpCommon.GetUInt16(responseBytes, ref position);
-            ARCD = ByteOpCommon.GetUInt16(responseBytes, ref position);
-            AuthRRC = ByteOpCommon.GetUInt16(responseBytes, ref position);
-            AddRRC = ByteOpCommon.GetUInt16(responseBytes, ref position);
-        }
-
-        public DNSMessageHeader(bool request = true, byte OpCode = 0)
-        {
-            TxId = DNSCommon.GetNextTxId;
-            Flags = new DNSMessageHeaderFlags(request, OpCode);
-            QRCD = 0;
-            ARCD = 0;
-            AuthRRC = 0;
-            AddRRC = 0;
-        }
-
-        public byte[] GetBytes
-        {
-            get
-            {
-                List<byte> headerBytes = new List<byte>();
-                headerBytes.AddRange(ByteOpCommon.GetBytes(TxId));
-                headerBytes.AddRange(ByteOpCommon.GetBytes(Flags.GetData));
-                headerBytes.AddRange(ByteOpCommon.GetBytes(QRCD));
-                headerBytes.AddRange(ByteOpCommon.GetBytes(ARCD));
-                headerBytes.AddRange(ByteOpCommon.GetBytes(AuthRRC));
-                headerBytes.AddRange(ByteOpCommon.GetBytes(AddRRC));
-                return headerBytes.ToArray();
-            }
-        }
-
-    }
-
-    public class DNSMessageHeaderFlags
-    {
-        private UInt16 _data;
-
-        // MSB  [qr(15)|opcode(11-14)|AA(10)|TC(9)|RD(8)|RA(7)|Z(4-6)|RCODE(0-3)]  LSB
-        private Dictionary<string, BitField> FlagFields = new Dictionary<string, BitField>
-        {
-            { "ReqRes", new BitField(15, 15) },
-            { "OpCode", new BitField(11, 14) },
-            { "AA", new BitField(10, 10) },
-            { "Trunc", new BitField(9, 9) },
-            { "Recursion", new BitField(8, 8) },
-            { "RecursionA", new BitField(7, 7) },
-            { "Reserved", new BitField(4, 6) },
-            { "ReturnCode", new BitField(0, 3) },
+            { "TXT", 16 },
+            { "A", 1 },
+            { "AAAA", 28 },
+            { "MX", 15 }
         };
 
-        public DNSMessageHeaderFlags(UInt16 data)
+        public static readonly Dictionary<string, UInt16> DNSClassDef = new Dictionary<string, ushort>()
         {
-            _data = data;
-        }
+            { "IN", 1 },
+            { "CS", 2 },
+            { "CH", 3 },
+            { "HS", 4 }
+        };
 
-        public DNSMessageHeaderFlags(bool request = true, byte OpCode = 0)
+        private static Int64 _TxID = 0;
+        private static readonly object _TxIDLock = new object();   // the check, the update and the read of _TxID go as one step
+        public static Int64 MaxExternalDNS
         {
-            SetFlag("ReqRes", request?(UInt16)0:(UInt16)1);
-            SetFlag("OpCode", OpCode);
-            SetFlag("AA", 0);
-            SetFlag("Trunc", 0);
-            SetFlag("Recursion", 1);
-            SetFlag("RecursionA", 1);
-            SetFlag("Reserved", 0);
-            SetFlag("ReturnCode", 0);
-        }
-
-        private bool SetFlag(string flagName, UInt16 value)
-        {
-            UInt16 oldData = _data;
-            BitField flagField;
-
-            if (FlagFields.TryGetValue(flagName, out flagField))
+            get
             {
-                UInt16 start = flagField.Start;  //Least significant
-                UInt16 end = flagField.End;   //Most significant
+                return 10;
+            }
+        }
 
-                if (start > end)
+        [ThreadStatic]
+        public static Int64 ExternalLookupCount = 0;
+
+        public static UInt16 GetNextTxId
+        {
+            get
+            {
+                lock (_TxIDLock)
                 {
+                    if (_TxID == ushort.MaxValue)
+                    {
+                        Interlocked.Exchange(ref _TxID, 0);
+                    }
+                    else
+                    {
+                        Interlocked.Increment(ref _TxID);
+                    }
+                    return ((ushort)_TxID);
+                }
+            }
+        }
+
+        
+        public static int DNSStandardPort
+        {
+            get
+            {
+                return 53;
+            }
+        }
+
+        public static string[] OpenDNSIPs
+        {
+            get
+            {
+                return new string[] { "208.67.220.220", "208.67.222.222" };
+            }
+        }
+      
+        public static HashSet<IPEndPoint> GetDefaultDNSServers()
+        {
+            HashSet<IPEndPoint> Results = new HashSet<IPEndPoint>();
+
+            // The servers named in SPFDNSServers ("address" or "address:port", separated by ';') come before the adapters'.
+            RegistryKey key = Registry.LocalMachine.OpenSubKey(SPFResolver.AntiSpamRegKey, RegistryKeyPermissionCheck.ReadSubTree);
+            if (key != null)
+            {
+                string servers = key.GetValue("SPFDNSServers", "").ToString();
+                key.Close();
+                foreach (string entry in servers.Split(new char[] { ';' }, StringSplitOptions.RemoveEmptyEntries))
+                {
+                    string[] parts = entry.Trim().Split(':');
+                    Results.Add(new IPEndPoint(IPAddress.Parse(parts[0]), parts.Length > 1 ? Int32.Parse(parts[1]) : DNSStandardPort));
+                }
+                if (Results.Count > 0)
+                {
+                    return Results;
+                }
+            }
+
+            NetworkInterface[] Infs = NetworkInterface.GetAllNetworkInterfaces();
+            foreach (NetworkInterface Adapter in Infs)
+            {
+                if (Adapter.OperationalStatus.Equals(OperationalStatus.Up))
+                {
+                    IPInterfaceProperties ipProps = Adapter.GetIPProperties();
+
+                    if (ipProps.IsDnsEnabled || ipProps.IsDynamicDnsEnabled)
+                    {
+
+                        IPAddressCollection dnsServers = ipProps.DnsAddresses;
+
+                        foreach (IPAddress Dns in dnsServers)
+                        {
+                            if (Dns.AddressFamily == AddressFamily.InterNetwork)
+                            {
+                                Results.Add(new IPEndPoint(Dns, DNSStandardPort));
+                            }
+                        }
+                    }
+                }
+            }
+
+            if (Results.Count == 0)
+            {
+                // find no system DNS servers - node is probably disconnected
+                // use the OpenDNS public resolvers instead
+                string[] openDnsIPs = OpenDNSIPs;
+                foreach (string s in openDnsIPs)
+                {
+                    Results.Add(new IPEndPoint(IPAddress.Parse(s), DNSStandardPort));
+                }
+            }
+
+            return Results;
+        }
+
+        public static Boolean CheckRange(IPAddress IPSrc, IPAddress IPDest, Int32 prefixLength)
+        {
+            // Check Type First All types should be of same Length else return false;
+            if ((IPSrc.AddressFamily == AddressFamily.InterNetwork) && (IPDest.AddressFamily == AddressFamily.InterNetwork))
+            {
+                // IPv4 
+                return CheckRangeIPv4(IPSrc, IPDest, prefixLength);
+            }
+            else if ((IPSrc.AddressFamily == AddressFamily.InterNetwork) || (IPDest.AddressFamily == AddressFamily.InterNetwork))
+            {
+                return false;
+            }
+            else
+            {
+                // IPv6
+                byte[] address = IPSrc.GetAddressBytes();
+                byte[] networkAddress = IPDest.GetAddressBytes();
+                if (address.Length != networkAddress.Length)
                     return false;
+
+                int lengthCounter = 0;
+                int numberOfBits = prefixLength;
+                while (numberOfBits >= 8)
+                {
+                    if (address[lengthCounter] != networkAddress[lengthCounter])
+                        return false;
+
+                    lengthCounter += 1;
+                    numberOfBits -= 8;
                 }
 
-                if (start < 0 || start > 15 || end < 0 || end > 15)
+                if (numberOfBits > 0)
                 {
-                    return false;
+                    byte subnetMask = (byte)~(255 >> numberOfBits);
+                    if ((address[lengthCounter] & subnetMask) != (networkAddress[lengthCounter] & subnetMask))
+                        return false;
                 }
-
-                UInt16 len = (UInt16)(end - start + 1);   //Number of bits in the field.
-                UInt16 mask = (UInt16)((2 << ((int)len - 1)) - 1); // 2 << (len - 1) gives 2 raised to len
-
-                //Clear all the relevant bits
-                oldData = (UInt16)(oldData & ~(mask << start));
-                //trim the value to len.
-                value = (UInt16)(value & mask);
-                // Set the bits to the corresponding values in value
-                oldData = (UInt16)(oldData | (value << start));
-                _data = oldData;
 
                 return true;
             }
-
-            return false;
         }
-
-        public UInt16 GetFlag(string flagName)
+        private static Boolean CheckRangeIPv4(IPAddress IPSrc, IPAddress IPDest, Int32 prefixLength)
         {
-            UInt16 data = _data;
-            BitField flagField;
+            // The BitConverter returns the bytes in network order.
+            Int32 address = BitConverter.ToInt32(IPSrc.GetAddressBytes(), 0);
+            Int32 networkAddress = BitConverter.ToInt32(IPDest.GetAddressBytes(), 0);
 
-            if (FlagFields.TryGetValue(flagName, out flagField))
-            {
-                UInt16 start = flagField.Start;  //Least significant
-                UInt16 end = flagField.End;   //Most significant
+            Int32 subnetMask = prefixLength == 0 ? 0 : IPAddress.HostToNetworkOrder(-1 << (32 - prefixLength));
 
-                if (start > end)
-                {
-                    return 0;
-                }
+            // bitwise AND of both addresses with the subnet mask gives their networks;
+            // the IP belongs to the subnet when they are equal
+            return ((address & subnetMask) == (networkAddress & subnetMask));
 
-                if (start < 0 || start > 15 || end < 0 || end > 15)
-                {
-                    return 0;
-                }
-
-                UInt16 len = (UInt16)(end - start + 1);   //Number of bits in the field.
-                UInt16 mask = (UInt16)((2 << ((int)len - 1)) - 1); // 2 << (len - 1) gives 2 raised to len
-
-                //Starting bit position to the least significant position
-                data >>= start;
-
-                //Mask out the higher bits
-                return (UInt16)(data & mask);
-            }
-            return 0;
-        }
-        public UInt16 GetData
-        {
-            get
-            {
-                return this._data;
-            }
         }
     }
 }
