@@ -16,7 +16,7 @@ namespace SPFLookup
         {
             Byte value = bytes[position];
             position++;
-            return (Byte)value;
+            return value;
         }
         public static UInt16 GetUInt16(Byte[] bytes, ref UInt32 position)
         {
@@ -93,7 +93,7 @@ namespace SPFLookup
             Boolean jumped = false;
 
            
-            while ((byte)0 != (ba = new Byte[] { GetByte(bytes, ref cursor) })[0])
+            while (0 != (ba = new Byte[] { GetByte(bytes, ref cursor) })[0])
             {
                 if (count == 0)
                     newLabel = false;

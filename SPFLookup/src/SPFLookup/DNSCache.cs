@@ -8,23 +8,23 @@ namespace SPFLookup
 {
     class DNSCache
     {
-        private static LinkedList<DNSCacheEntry> L = new LinkedList<DNSCacheEntry>();
-        private static Dictionary<String, LinkedListNode<DNSCacheEntry>> H = new Dictionary<string, LinkedListNode<DNSCacheEntry>>();
+        private static LinkedList<DNSCacheEntry> entries = new LinkedList<DNSCacheEntry>();
+        private static Dictionary<String, LinkedListNode<DNSCacheEntry>> nodesByKey = new Dictionary<string, LinkedListNode<DNSCacheEntry>>();
         private static object cacheLock = new object();
 
 
 
         public static readonly bool DNSCacheOn = true;
 
-        public static readonly Int32 DNSTimeOUtDefault = 43200;
+        public static readonly Int32 CacheTimeOutDefault = 43200;
 
-        public static readonly int DNSTimeOUt = GetDNSTimeOUtFromReg();
+        public static readonly int CacheTimeOut = GetCacheTimeOutFromReg();
 
         public static readonly Int32 CacheTimeOutForNullRecordsDefault = 60;
 
         public static readonly Int32 CacheTimeOutForNullRecords = GetCacheTimeOutForNullRecordsFromReg();
 
-        public static readonly Int32 NullOffset = GetDNSTimeOUtFromReg() - CacheTimeOutForNullRecords;
+        public static readonly Int32 NullOffset = GetCacheTimeOutFromReg() - CacheTimeOutForNullRecords;
 
         public static readonly Int32 CacheLimitDefault = 5000;
 
@@ -40,9 +40,9 @@ namespace SPFLookup
                     return DNSCache.CacheTimeOutForNullRecordsDefault;
                 object value = hKey.GetValue("CacheTimeOutForNullRecords", DNSCache.CacheTimeOutForNullRecordsDefault);
                 hKey.Close();
-                Int32 num1 = Convert.ToInt32(value);
+                Int32 cacheTimeOutForNullRecords = Convert.ToInt32(value);
                 RenmeTix.ZenleRenDebugClass.LogMessage(RenmeTix.ZenleRenLogType.kMcLogDebug, "[ZenleRenTxAgent]: GetCacheTimeOutForNullRecordsFromReg done");
-                return num1;
+                return cacheTimeOutForNullRecords;
             }
             catch (Exception ex)
             {
@@ -61,9 +61,9 @@ namespace SPFLookup
                     return DNSCache.CacheLimitDefault;
                 object value = hKey.GetValue("SPFCacheMaxEntries", DNSCache.CacheLimitDefault);
                 hKey.Close();
-                Int32 num1 = Convert.ToInt32(value);
+                Int32 cacheLimit = Convert.ToInt32(value);
                 RenmeTix.ZenleRenDebugClass.LogMessage(RenmeTix.ZenleRenLogType.kMcLogDebug, "[ZenleRenTxAgent]: GetCacheLimitFromReg done");
-                return num1;
+                return cacheLimit;
             }
             catch (Exception ex)
             {
@@ -72,24 +72,24 @@ namespace SPFLookup
             }
         }
 
-        public static Int32 GetDNSTimeOUtFromReg()
+        public static Int32 GetCacheTimeOutFromReg()
         {
             try
             {
-                RenmeTix.ZenleRenDebugClass.LogMessage(RenmeTix.ZenleRenLogType.kMcLogDebug, "[ZenleRenTxAgent]: GetDNSTimeOUtFromReg called");
+                RenmeTix.ZenleRenDebugClass.LogMessage(RenmeTix.ZenleRenLogType.kMcLogDebug, "[ZenleRenTxAgent]: GetCacheTimeOutFromReg called");
                 Microsoft.Win32.RegistryKey hKey = Microsoft.Win32.Registry.LocalMachine.OpenSubKey(SPFResolver.AntiSpamRegKey, Microsoft.Win32.RegistryKeyPermissionCheck.ReadSubTree);
                 if (hKey == null)
-                    return DNSCache.DNSTimeOUtDefault;
-                object value = hKey.GetValue("SPFCacheTimeoutSec", DNSCache.DNSTimeOUtDefault);
+                    return DNSCache.CacheTimeOutDefault;
+                object value = hKey.GetValue("SPFCacheTimeoutSec", DNSCache.CacheTimeOutDefault);
                 hKey.Close();
-                Int32 num1 = Convert.ToInt32(value);
-                RenmeTix.ZenleRenDebugClass.LogMessage(RenmeTix.ZenleRenLogType.kMcLogDebug, "[ZenleRenTxAgent]: GetDNSTimeOUtFromReg done");
-                return num1;
+                Int32 cacheTimeOut = Convert.ToInt32(value);
+                RenmeTix.ZenleRenDebugClass.LogMessage(RenmeTix.ZenleRenLogType.kMcLogDebug, "[ZenleRenTxAgent]: GetCacheTimeOutFromReg done");
+                return cacheTimeOut;
             }
             catch (Exception ex)
             {
-                RenmeTix.ZenleRenDebugClass.LogMessage("[ZenleRenTxAgent]: [SPF] GetDNSTimeOUtFromReg Exception (Using default values instead) : + " + ex.ToString());
-                return DNSCache.DNSTimeOUtDefault;
+                RenmeTix.ZenleRenDebugClass.LogMessage("[ZenleRenTxAgent]: [SPF] GetCacheTimeOutFromReg Exception (Using default values instead) : + " + ex.ToString());
+                return DNSCache.CacheTimeOutDefault;
             }
         }
 
@@ -108,16 +108,16 @@ namespace SPFLookup
 
                         LinkedListNode<DNSCacheEntry> entryNode;
                         DNSCacheEntry entry;
-                        if (H.TryGetValue(cacheKey, out entryNode))
+                        if (nodesByKey.TryGetValue(cacheKey, out entryNode))
                         {
                             RenmeTix.ZenleRenDebugClass.LogMessage(RenmeTix.ZenleRenLogType.kMcLogDebug, "[ZenleRenTxAgent]: SPF Cache Hit for : " + domain + "(" + type + ")!");
                             entry = entryNode.Value;
                             double ts = TimeSpan.FromTicks(DateTime.Now.Ticks - entry.Timestamp).TotalSeconds;
-                            if (ts > DNSTimeOUt)
+                            if (ts > CacheTimeOut)
                             {
                                 RenmeTix.ZenleRenDebugClass.LogMessage(RenmeTix.ZenleRenLogType.kMcLogDebug, "[ZenleRenTxAgent]: SPF Cache Timeout! Refetching Records...");
-                                L.Remove(entryNode);
-                                H.Remove(cacheKey);
+                                entries.Remove(entryNode);
+                                nodesByKey.Remove(cacheKey);
                                 List<Record> records = DNSResolver.Resolve(domain, type);
                                 DNSCacheEntry newEntry = new DNSCacheEntry();
                                 newEntry.Domain = domain;
@@ -125,24 +125,24 @@ namespace SPFLookup
                                 if (records == null)
                                 {
                                     newEntry.Timestamp = DateTime.Now.Ticks - (NullOffset * TimeSpan.TicksPerSecond);
-                                    RenmeTix.ZenleRenDebugClass.LogMessage(RenmeTix.ZenleRenLogType.kMcLogDebug, "[ZenleRenTxAgent]: SPF NULL Record! This record will timeout in " + TimeSpan.FromTicks(newEntry.Timestamp + (TimeSpan.TicksPerSecond * DNSTimeOUt) - DateTime.Now.Ticks).TotalSeconds + " Secs.");
+                                    RenmeTix.ZenleRenDebugClass.LogMessage(RenmeTix.ZenleRenLogType.kMcLogDebug, "[ZenleRenTxAgent]: SPF NULL Record! This record will timeout in " + TimeSpan.FromTicks(newEntry.Timestamp + (TimeSpan.TicksPerSecond * CacheTimeOut) - DateTime.Now.Ticks).TotalSeconds + " Secs.");
 
                                 }
                                 else
                                 {
                                     newEntry.Timestamp = DateTime.Now.Ticks;
-                                    RenmeTix.ZenleRenDebugClass.LogMessage(RenmeTix.ZenleRenLogType.kMcLogDebug, "[ZenleRenTxAgent]: SPF NON NULL Record! This record will timeout in " + TimeSpan.FromTicks(newEntry.Timestamp + (TimeSpan.TicksPerSecond * DNSTimeOUt) - DateTime.Now.Ticks).TotalSeconds + " Secs.");
+                                    RenmeTix.ZenleRenDebugClass.LogMessage(RenmeTix.ZenleRenLogType.kMcLogDebug, "[ZenleRenTxAgent]: SPF NON NULL Record! This record will timeout in " + TimeSpan.FromTicks(newEntry.Timestamp + (TimeSpan.TicksPerSecond * CacheTimeOut) - DateTime.Now.Ticks).TotalSeconds + " Secs.");
 
                                 }
                                 newEntry.Records = records;
 
-                                H[cacheKey] = L.AddFirst(newEntry);
+                                nodesByKey[cacheKey] = entries.AddFirst(newEntry);
                                 return records;
                             }
                             else
                             {
-                                L.Remove(entryNode);
-                                H[cacheKey] = L.AddFirst(entry);
+                                entries.Remove(entryNode);
+                                nodesByKey[cacheKey] = entries.AddFirst(entry);
                                 return entry.Records;
                             }
                         }
@@ -156,27 +156,27 @@ namespace SPFLookup
                             if (records == null)
                             {
                                 newEntry.Timestamp = DateTime.Now.Ticks - (NullOffset * TimeSpan.TicksPerSecond);
-                                RenmeTix.ZenleRenDebugClass.LogMessage(RenmeTix.ZenleRenLogType.kMcLogDebug, "[ZenleRenTxAgent]: SPF NULL Record! This record will timeout in " + TimeSpan.FromTicks(newEntry.Timestamp + (TimeSpan.TicksPerSecond * DNSTimeOUt) - DateTime.Now.Ticks).TotalSeconds + " Secs.");
+                                RenmeTix.ZenleRenDebugClass.LogMessage(RenmeTix.ZenleRenLogType.kMcLogDebug, "[ZenleRenTxAgent]: SPF NULL Record! This record will timeout in " + TimeSpan.FromTicks(newEntry.Timestamp + (TimeSpan.TicksPerSecond * CacheTimeOut) - DateTime.Now.Ticks).TotalSeconds + " Secs.");
 
                             }
                             else
                             {
                                 newEntry.Timestamp = DateTime.Now.Ticks;
-                                RenmeTix.ZenleRenDebugClass.LogMessage(RenmeTix.ZenleRenLogType.kMcLogDebug, "[ZenleRenTxAgent]: SPF NON NULL Record! This record will timeout in " + TimeSpan.FromTicks(newEntry.Timestamp + (TimeSpan.TicksPerSecond * DNSTimeOUt) - DateTime.Now.Ticks).TotalSeconds + " Secs.");
+                                RenmeTix.ZenleRenDebugClass.LogMessage(RenmeTix.ZenleRenLogType.kMcLogDebug, "[ZenleRenTxAgent]: SPF NON NULL Record! This record will timeout in " + TimeSpan.FromTicks(newEntry.Timestamp + (TimeSpan.TicksPerSecond * CacheTimeOut) - DateTime.Now.Ticks).TotalSeconds + " Secs.");
 
                             }
                             newEntry.Records = records;
 
-                            if (L.Count == DNSCache.CacheLimit)
+                            if (entries.Count == DNSCache.CacheLimit)
                             {
                                 RenmeTix.ZenleRenDebugClass.LogMessage(RenmeTix.ZenleRenLogType.kMcLogDebug, "[ZenleRenTxAgent]: SPF Cache Overflow, Limit: " + CacheLimit.ToString() + " !");
-                                DNSCacheEntry eldest = L.Last.Value;
+                                DNSCacheEntry eldest = entries.Last.Value;
                                 string eldestKey = eldest.Domain + "+" + eldest.Type;
-                                H.Remove(eldestKey);
-                                L.RemoveLast();
+                                nodesByKey.Remove(eldestKey);
+                                entries.RemoveLast();
                             }
 
-                            H[cacheKey] = L.AddFirst(newEntry);
+                            nodesByKey[cacheKey] = entries.AddFirst(newEntry);
 
                             return newEntry.Records;
 

@@ -25,7 +25,7 @@ namespace SPFLookup
         {
             DNSQuestion question = new DNSQuestion(QName, QType, QClass);
             Questions.Add(question);
-            Header.QRCD = (UInt16)Questions.Count;
+            Header.QuestionCount = (UInt16)Questions.Count;
         }
 
         public byte[] GetBytes
@@ -69,7 +69,7 @@ namespace SPFLookup
             AnsClass = ByteOpCommon.GetUInt16(bytes, ref position);
             TTL = ByteOpCommon.GetUInt32(bytes, ref position);
             RecLength = ByteOpCommon.GetUInt16(bytes, ref position);
-            this.Rec = ByteOpCommon.GetRecord(bytes, ref position, (int)RecLength, (int)AnsType);
+            this.Rec = ByteOpCommon.GetRecord(bytes, ref position, RecLength, AnsType);
         }
     }
 

@@ -12,37 +12,37 @@ namespace SPFLookup
     {
         private UInt16	TxId;
         public DNSMessageHeaderFlags Flags;
-        private UInt16	qrcd;
-        private UInt16	arcd;
-        private UInt16	AuthRRC;
-        private UInt16 AddRRC;
+        private UInt16	questionCount;
+        private UInt16	answerCount;
+        private UInt16	AuthorityCount;
+        private UInt16 AdditionalCount;
 
         public void UpdateTxID()
         {
             TxId = DNSCommon.GetNextTxId;
         }
 
-        public UInt16 QRCD
+        public UInt16 QuestionCount
         {
             get
             {
-                return this.qrcd;
+                return this.questionCount;
             }
             set
             {
-                this.qrcd = value;
+                this.questionCount = value;
             }
         }
 
-        public UInt16 ARCD
+        public UInt16 AnswerCount
         {
             get
             {
-                return this.arcd;
+                return this.answerCount;
             }
             set
             {
-                this.arcd = value;
+                this.answerCount = value;
             }
         }
 
@@ -50,20 +50,20 @@ namespace SPFLookup
         {
             TxId = ByteOpCommon.GetUInt16(responseBytes, ref position);    
             Flags = new DNSMessageHeaderFlags(ByteOpCommon.GetUInt16(responseBytes, ref position));
-            QRCD = ByteOpCommon.GetUInt16(responseBytes, ref position);
-            ARCD = ByteOpCommon.GetUInt16(responseBytes, ref position);
-            AuthRRC = ByteOpCommon.GetUInt16(responseBytes, ref position);
-            AddRRC = ByteOpCommon.GetUInt16(responseBytes, ref position);
+            QuestionCount = ByteOpCommon.GetUInt16(responseBytes, ref position);
+            AnswerCount = ByteOpCommon.GetUInt16(responseBytes, ref position);
+            AuthorityCount = ByteOpCommon.GetUInt16(responseBytes, ref position);
+            AdditionalCount = ByteOpCommon.GetUInt16(responseBytes, ref position);
         }
 
         public DNSMessageHeader(bool request = true, byte OpCode = 0)
         {
             TxId = DNSCommon.GetNextTxId;
             Flags = new DNSMessageHeaderFlags(request, OpCode);
-            QRCD = 0;
-            ARCD = 0;
-            AuthRRC = 0;
-            AddRRC = 0;
+            QuestionCount = 0;
+            AnswerCount = 0;
+            AuthorityCount = 0;
+            AdditionalCount = 0;
         }
 
         public byte[] GetBytes
@@ -73,10 +73,10 @@ namespace SPFLookup
                 List<byte> headerBytes = new List<byte>();
                 headerBytes.AddRange(ByteOpCommon.GetBytes(TxId));
                 headerBytes.AddRange(ByteOpCommon.GetBytes(Flags.GetData));
-                headerBytes.AddRange(ByteOpCommon.GetBytes(QRCD));
-                headerBytes.AddRange(ByteOpCommon.GetBytes(ARCD));
-                headerBytes.AddRange(ByteOpCommon.GetBytes(AuthRRC));
-                headerBytes.AddRange(ByteOpCommon.GetBytes(AddRRC));
+                headerBytes.AddRange(ByteOpCommon.GetBytes(QuestionCount));
+                headerBytes.AddRange(ByteOpCommon.GetBytes(AnswerCount));
+                headerBytes.AddRange(ByteOpCommon.GetBytes(AuthorityCount));
+                headerBytes.AddRange(ByteOpCommon.GetBytes(AdditionalCount));
                 return headerBytes.ToArray();
             }
         }

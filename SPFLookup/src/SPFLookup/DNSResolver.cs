@@ -62,7 +62,7 @@ namespace SPFLookup
 
             HashSet<string> FoundServers = new HashSet<string>();
             byte[] buffer = new byte[512];
-            int timeOutMS = DNSTimeOutMS; ;
+            int timeOutMS = DNSTimeOutMS;
 
             ZenleRenDebugClass.LogMessage("[ZenleRenTxAgent]: [SPF] timeOutMS : " + timeOutMS.ToString());
 
@@ -148,7 +148,7 @@ namespace SPFLookup
                     return null;
                 }
 
-                Stream stream = new BufferedStream(tcpClient.GetStream()); ;
+                Stream stream = new BufferedStream(tcpClient.GetStream());
                 byte[] requestBytes = DNSRequest.GetBytes;
 
                 byte[] requestLength = new byte[2];
@@ -166,17 +166,17 @@ namespace SPFLookup
                     return null;
                 }
 
-                requestBytes = new byte[responseBytesLength];
+                byte[] responseBytes = new byte[responseBytesLength];
                 int offset = 0;
                 while (offset < responseBytesLength)
                 {
-                    int read = stream.Read(requestBytes, offset, responseBytesLength - offset);
+                    int read = stream.Read(responseBytes, offset, responseBytesLength - offset);
                     if (read <= 0)
                         break;
                     offset += read;
                 }
 
-                DNSResponseMessage responseMessage = new DNSResponseMessage(requestBytes);
+                DNSResponseMessage responseMessage = new DNSResponseMessage(responseBytes);
 
                 if (responseMessage.GetHeader.Flags.GetFlag("ReturnCode") == 0)
                 {

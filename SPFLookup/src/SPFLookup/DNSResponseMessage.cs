@@ -26,7 +26,7 @@ namespace SPFLookup
                 Truncated = true;
             }
            
-            UInt16 numQuestions = Header.QRCD;
+            UInt16 numQuestions = Header.QuestionCount;
             Questions = new List<DNSQuestion>();
             while (numQuestions > 0)
             {
@@ -34,7 +34,7 @@ namespace SPFLookup
                 numQuestions--;
             }
 
-            UInt16 numAnswers = Header.ARCD;
+            UInt16 numAnswers = Header.AnswerCount;
             Answers = new List<DNSAnswer>();
 
             while (numAnswers > 0)

@@ -79,8 +79,7 @@ namespace SPFLookup
         }
         public static void UpdateWhiteListWithStr(string whiteListStr)
         {
-            string whiteListItem = whiteListStr;
-            var ipAddrList = whiteListItem.Split(';');
+            var ipAddrList = whiteListStr.Split(';');
             minLengthInWhiteList = 15;
             whiteList = new Dictionary<string, bool>();
             foreach (var item in ipAddrList)
@@ -112,7 +111,7 @@ namespace SPFLookup
                     lock (whiteListLock)
                     {
                         whiteListTime = DateTime.Now.Ticks;
-                        RegistryKey rKey = Registry.LocalMachine.OpenSubKey(@"Software\Wow6432Node\ZenleRen\MSME\SystemState");
+                        RegistryKey rKey = Registry.LocalMachine.OpenSubKey(McConstClass.SYSTEMSTATE_REG_KEY_FULL);
                         if (rKey == null)
                             return;
                         string rValue = rKey.GetValue("IPWhiteList", "").ToString();
@@ -154,8 +153,7 @@ namespace SPFLookup
         }
         private static string CheckHostR(Stopwatch SW, IPAddress lastExternalIP, string domain, string sender = "")
         {            
-            SPFRecord rec = new SPFRecord(null);
-            rec = Resolve(domain);           
+            SPFRecord rec = Resolve(domain);
             ZenleRenDebugClass.LogMessage("[ZenleRenTxAgent]: [SPF] SPF Record for " + domain + " = " + rec.GetSPFString);
             if (rec.ReturnValue != null)
             {
@@ -302,10 +300,9 @@ namespace SPFLookup
             {
                 if (TimeOut(SW))
                     return "temperror";
-                string detokenized_value, value;
-                detokenized_value = modifier.GetName;
-                value = modifier.GetValue;
-                switch (detokenized_value)
+                string name = modifier.GetName;
+                string value = modifier.GetValue;
+                switch (name)
                 {
                     case "exp":
                     {
@@ -313,10 +310,7 @@ namespace SPFLookup
                     }
                     case "redirect":
                     {
-                        string domainAt;
-                        domainAt = value;
-                        string res;
-                        res = CheckHostR(SW, lastExternalIP, domainAt, sender);
+                        string res = CheckHostR(SW, lastExternalIP, value, sender);
                         return (res == "none") ? "permerror" : res;
                     }
                     default:
