@@ -248,9 +248,9 @@ namespace ZenleRen.E12Agents.McTxAgent
                 w.Stop();
 
                 string explanation = "";
-                string hostname = "." + System.Net.NetworkInformation.IPGlobalProperties.GetIPGlobalProperties().DomainName;
+                string domainSuffix = "." + System.Net.NetworkInformation.IPGlobalProperties.GetIPGlobalProperties().DomainName;
                 string receiver = System.Net.Dns.GetHostName();
-                if (!receiver.EndsWith(hostname)) receiver += hostname;
+                if (!receiver.EndsWith(domainSuffix)) receiver += domainSuffix;
                 switch (spfResult)
                 {
                     case "pass":
@@ -296,10 +296,10 @@ namespace ZenleRen.E12Agents.McTxAgent
 			ZenleRenDebugClass.LogMessage(ZenleRenLogType.DEBUG_MSG_INFO, "Calling AcceptAndDelete");
 			try
 			{
-				Header szHdr = Header.Create(szHdrAcceptDelete);
+				Header header = Header.Create(szHdrAcceptDelete);
 
-				szHdr.Value = "1";
-				m_mailItem.Message.MimeDocument.RootPart.Headers.AppendChild(szHdr);
+				header.Value = "1";
+				m_mailItem.Message.MimeDocument.RootPart.Headers.AppendChild(header);
 			}
 			catch (Exception ex)
 			{
@@ -455,7 +455,7 @@ namespace ZenleRen.E12Agents.McTxAgent
 
 			try
 			{
-                header = m_mailItem.Message.RootPart.Headers.FindFirst(szKw);
+                header = m_mailItem.Message.RootPart.Headers.FindFirst(szHdrMsme);
                 if (null == header)
                 {
                     ZenleRenDebugClass.LogMessage(ZenleRenLogType.DEBUG_MSG_INFO, "Failed to get MSME header");
@@ -543,8 +543,8 @@ namespace ZenleRen.E12Agents.McTxAgent
                 header = m_mailItem.Message.RootPart.Headers.FindFirst(TIEHeader);
                 if (header == null)
                 {
-                    TextHeader scl = new TextHeader(TIEHeader, scannedForTIE.ToString());
-                    m_mailItem.Message.MimeDocument.RootPart.Headers.AppendChild(scl);
+                    TextHeader tie = new TextHeader(TIEHeader, scannedForTIE.ToString());
+                    m_mailItem.Message.MimeDocument.RootPart.Headers.AppendChild(tie);
                 }
                 else
                 {
@@ -617,7 +617,7 @@ namespace ZenleRen.E12Agents.McTxAgent
 				Int64 nTotalCopied = 0;
 
 				uint ncbWritten = 0;
-				IntPtr m_iWritten = new IntPtr(&ncbWritten);
+				IntPtr pWritten = new IntPtr(&ncbWritten);
 
 				while (nTotalCopied < cb)
 				{
@@ -626,9 +626,8 @@ namespace ZenleRen.E12Agents.McTxAgent
 					{
 						break;
 					}
-					pstm.Write(data, nRead, m_iWritten);
-					uint ncbwrittenafterwrite = (uint)ncbWritten;
-					if (ncbwrittenafterwrite != nRead)
+					pstm.Write(data, nRead, pWritten);
+					if (ncbWritten != nRead)
 					{
 						throw new System.ApplicationException();
 					}
@@ -793,7 +792,7 @@ namespace ZenleRen.E12Agents.McTxAgent
 		private const string szMsgRejectedText = "550 5.7.1 Requested action not taken: message refused\r\n";
 		private const string szIPRejectedText = "550 5.7.1 IP address refused. To find the reputation of this IP address, visit www.trustedsource.org.\r\n";//ASnD
 		private const string szHdrAcceptDelete = "X-MS-Exchange-Organization-McASDelete";//ASnD
-        private const string szKw = "X-NAI-MSME";
+        private const string szHdrMsme = "X-NAI-MSME";
         private const string TIEHeader = "X-MSME-TIE";
 
         private readonly Dictionary<string, long> SPFReturnCodes = new Dictionary<string, long> {

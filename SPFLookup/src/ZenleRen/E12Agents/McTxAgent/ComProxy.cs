@@ -60,12 +60,10 @@ namespace ZenleRen.E12Agents.McTxAgent
         /// <param name="clsid">CLSID to MCOMServcer</param>
         private static IMcComInvoke CreateComObject(Guid clsid)
         {
-            object pobject;
             // Activates the class with no aggregating outer object and asks for the interface
             // identified by iid, then casts the result; an activation failure reaches the
             // constructor as an exception.
-            pobject = UnsafeNativeMethods.CoCreateInstance(clsid,null,1, iid);
-            return (IMcComInvoke)pobject;
+            return (IMcComInvoke)UnsafeNativeMethods.CoCreateInstance(clsid,null,1, iid);
         }
 
         /// <summary>
@@ -170,10 +168,9 @@ namespace ZenleRen.E12Agents.McTxAgent
                 {
                     throw new ObjectDisposedException("ComProxy");
                 }
-                CInvocationContext invocationContext = null;
                // Unlike the spam overload, this one passes no IP address; it stores the
                // categorized event source instead.
-               invocationContext =  new CInvocationContext(asynccompletioncallback, mailItem, eventsource, nApplyFilter);
+               CInvocationContext invocationContext =  new CInvocationContext(asynccompletioncallback, mailItem, eventsource, nApplyFilter);
 
                if (invocationContext != null)
                {
@@ -201,10 +198,9 @@ namespace ZenleRen.E12Agents.McTxAgent
                 {
                     throw new ObjectDisposedException("ComProxy");
                 }
-                CInvocationContext invocationContext = null;
                 // Carries the SMTP session rather than a mail item, matching the connect-stage
                 // event source.
-                invocationContext = new CInvocationContext(asynccompletioncallback, smtpSession, eventsource, strIPAddress, nApplyFilter);
+                CInvocationContext invocationContext = new CInvocationContext(asynccompletioncallback, smtpSession, eventsource, strIPAddress, nApplyFilter);
                 if (invocationContext != null)
                 {
                     result = comObject.ComAsyncInvoke(invocationContext);
