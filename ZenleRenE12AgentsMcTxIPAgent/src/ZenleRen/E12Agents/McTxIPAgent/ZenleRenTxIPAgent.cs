@@ -16,7 +16,7 @@ namespace ZenleRen.E12Agents.McTxIPAgent
     public class ZenleRenTxIPAgentFactory : SmtpReceiveAgentFactory
     {
 
-        private static Guid loggerClsid = new Guid("262CB129-A641-42AD-AFB2-84B758B51476");
+        private static Guid comServerClsid = new Guid("262CB129-A641-42AD-AFB2-84B758B51476");
         public ComProxy m_comProxy;
 
         public ZenleRenTxIPAgentFactory()
@@ -25,7 +25,7 @@ namespace ZenleRen.E12Agents.McTxIPAgent
             {
                 // create the object
 
-                m_comProxy = new ComProxy(loggerClsid);
+                m_comProxy = new ComProxy(comServerClsid);
             }
             catch (Exception ex)
             {
@@ -53,7 +53,7 @@ namespace ZenleRen.E12Agents.McTxIPAgent
 
     public class ZenleRenTxIPAgent : SmtpReceiveAgent
     {
-        private static Guid loggerClsid = new Guid("262CB129-A641-42AD-AFB2-84B758B51476");
+        private static Guid comServerClsid = new Guid("262CB129-A641-42AD-AFB2-84B758B51476");
         public ComProxy comProxy;
         private AgentAsyncContext agentAsyncContext = null;
         private ComProxy.AsyncCompletionCallback m_comServiceCompletedCallback = null;
@@ -105,27 +105,25 @@ namespace ZenleRen.E12Agents.McTxIPAgent
                     RenmeTix.ZenleRenDebugClass.LogMessage(RenmeTix.ZenleRenLogType.ZenleRenDebug, "[ZenleRenTxIPAgent]: source is null!");
                 }
 
-                this.agentAsyncContext = null;
                 this.agentAsyncContext = base.GetAgentAsyncContext();
 
-                IPAddress LegitIP = IPAddress.Parse("0.0.0.0");
+                IPAddress lastExternalIP = IPAddress.Parse("0.0.0.0");
                 if (eoCArgs != null)
                 {
                     if (eoCArgs.SmtpSession != null)
                     {
-                        Boolean isExternalConn = eoCArgs.SmtpSession.IsExternalConnection;
                         if (eoCArgs.SmtpSession.IsExternalConnection)
                         {
                             if (eoCArgs.SmtpSession.LastExternalIPAddress != null)
                             {
-                                LegitIP = eoCArgs.SmtpSession.LastExternalIPAddress;
+                                lastExternalIP = eoCArgs.SmtpSession.LastExternalIPAddress;
                             }
                             else
                             {
                                 RenmeTix.ZenleRenDebugClass.LogMessage(RenmeTix.ZenleRenLogType.ZenleRenDebug, "[ZenleRenTxIPAgent]: eoCArgs.SmtpSession.LastExternalIPAddress is NULL");
                             }
 
-                            PermissionCheckResults smtpPermission = m_server.IPPermission.Check(LegitIP);
+                            PermissionCheckResults smtpPermission = m_server.IPPermission.Check(lastExternalIP);
                             if (smtpPermission == PermissionCheckResults.DenyAccess)
                             {
                                 RenmeTix.ZenleRenDebugClass.LogMessage(RenmeTix.ZenleRenLogType.ZenleRenDebug, "[ZenleRenTxIPAgent]: block this session, as this mail is from a denied IP addr ");
@@ -155,13 +153,13 @@ namespace ZenleRen.E12Agents.McTxIPAgent
                             }
 
                             //Check if the originating IPAdr is whitelisted; if so return
-                            if (IsWhiteListed(LegitIP.ToString()) == true)
+                            if (IsWhiteListed(lastExternalIP.ToString()) == true)
                             {
                                 return;
                             }
 
                             // If the ip is blacklisted unconditionally block it.
-                            if (IsBlackListed(LegitIP.ToString()) == true)
+                            if (IsBlackListed(lastExternalIP.ToString()) == true)
                             {
                                 RenmeTix.ZenleRenDebugClass.LogMessage(RenmeTix.ZenleRenLogType.ZenleRenDebug, "[ZenleRenTxIPAgent]: this IP addr is blacklisted; block it!");
                                 if (source != null)
@@ -174,7 +172,7 @@ namespace ZenleRen.E12Agents.McTxIPAgent
                             if (comProxy != null)
                             {
                                 RenmeTix.ZenleRenDebugClass.LogMessage(RenmeTix.ZenleRenLogType.ZenleRenDebug, "[ZenleRenTxIPAgent]: Invoking IP reputation");
-                                isHandedToServer = comProxy.Invoke(m_comServiceCompletedCallback, eoCArgs.SmtpSession, source, LegitIP.ToString(), (Int16)McScanFilter.McIPREPUTATION) != -1;
+                                isHandedToServer = comProxy.Invoke(m_comServiceCompletedCallback, eoCArgs.SmtpSession, source, lastExternalIP.ToString(), (Int16)McScanFilter.McIPREPUTATION) != -1;
                             }
                             else
                             {
@@ -183,7 +181,7 @@ namespace ZenleRen.E12Agents.McTxIPAgent
                         }
                         else
                         {
-                            RenmeTix.ZenleRenDebugClass.LogMessage(RenmeTix.ZenleRenLogType.ZenleRenDebug, "[ZenleRenTxIPAgent]: " + "OnConnectHandler will not do IP reputation as this connection is not external having IP address : " + LegitIP);
+                            RenmeTix.ZenleRenDebugClass.LogMessage(RenmeTix.ZenleRenLogType.ZenleRenDebug, "[ZenleRenTxIPAgent]: " + "OnConnectHandler will not do IP reputation as this connection is not external having IP address : " + lastExternalIP);
                         }
                     }
                     else
@@ -216,14 +214,13 @@ namespace ZenleRen.E12Agents.McTxIPAgent
         private Boolean IsWhiteListed(String originatingIPAddr)
         {
             RenmeTix.ZenleRenDebugClass.LogMessage(RenmeTix.ZenleRenLogType.ZenleRenDebug, "Checking if the IP " + originatingIPAddr + " is whitelisted");
-            List<String> whitelistAddrList = new List<String>();
             String whiteListedIPs = String.Empty;
             Boolean isWhiteListed = false;
             RegistryKey key = null;
 
             try
             {
-                key = Registry.LocalMachine.OpenSubKey("Software\\Wow6432Node\\ZenleRen\\MSME\\SystemState");
+                key = Registry.LocalMachine.OpenSubKey(McConstClass.SYSTEMSTATE_REG_KEY_FULL);
                 if (key != null && key.ValueCount > 0)
                 {
                     whiteListedIPs = key.GetValue("IPWhiteList", "").ToString();
@@ -257,17 +254,17 @@ namespace ZenleRen.E12Agents.McTxIPAgent
                             {
                                 if (whiteIP.Contains("*"))
                                 {
-                                    String regExpnStr = whiteIP.Split('*')[0];
-                                    if (originatingIPAddr.StartsWith(regExpnStr) == true)
+                                    String prefix = whiteIP.Split('*')[0];
+                                    if (originatingIPAddr.StartsWith(prefix) == true)
                                     {
                                         isWhiteListed = true;
-                                        Console.WriteLine("IP " + originatingIPAddr + " matches reg expression :" + regExpnStr.ToString());
+                                        Console.WriteLine("IP " + originatingIPAddr + " matches reg expression :" + prefix);
                                         Console.WriteLine("IP whitelisted; doesn't require ip reputation");
                                         break;
                                     }
                                     else
                                     {
-                                        Console.WriteLine("IP " + originatingIPAddr + " doesnt match reg expression :" + regExpnStr.ToString());
+                                        Console.WriteLine("IP " + originatingIPAddr + " doesnt match reg expression :" + prefix);
                                     }
                                 }
                             }
@@ -292,14 +289,13 @@ namespace ZenleRen.E12Agents.McTxIPAgent
         private Boolean IsBlackListed(String originatingIPAddr)
         {
             RenmeTix.ZenleRenDebugClass.LogMessage(RenmeTix.ZenleRenLogType.ZenleRenDebug, "Checking if the IP " + originatingIPAddr + " is blacklisted");
-            List<String> blacklistAddrList = new List<String>();
             String blackListedIPs = String.Empty;
             Boolean isBlackListed = false;
             RegistryKey key = null;
 
             try
             {
-                key = Registry.LocalMachine.OpenSubKey("Software\\Wow6432Node\\ZenleRen\\MSME\\SystemState");
+                key = Registry.LocalMachine.OpenSubKey(McConstClass.SYSTEMSTATE_REG_KEY_FULL);
                 if (key != null && key.ValueCount > 0)
                 {
                     blackListedIPs = key.GetValue("IPBlackList", "").ToString();
@@ -333,17 +329,17 @@ namespace ZenleRen.E12Agents.McTxIPAgent
                             {
                                 if (blackIP.Contains("*"))
                                 {
-                                    String regExpnStr = blackIP.Split('*')[0];
-                                    if (originatingIPAddr.StartsWith(regExpnStr) == true)
+                                    String prefix = blackIP.Split('*')[0];
+                                    if (originatingIPAddr.StartsWith(prefix) == true)
                                     {
                                         isBlackListed = true;
-                                        Console.WriteLine("IP " + originatingIPAddr + " matches reg expression :" + regExpnStr.ToString());
+                                        Console.WriteLine("IP " + originatingIPAddr + " matches reg expression :" + prefix);
                                         Console.WriteLine("IP blacklisted; doesn't require ip reputation; block it!");
                                         break;
                                     }
                                     else
                                     {
-                                        Console.WriteLine("IP " + originatingIPAddr + " doesnt match reg expression :" + regExpnStr.ToString());
+                                        Console.WriteLine("IP " + originatingIPAddr + " doesnt match reg expression :" + prefix);
                                     }
                                 }
                             }
