@@ -154,8 +154,7 @@ namespace RenmeTix
             int day = DateTime.Now.Day;
             TimeSpan timeOfDay = DateTime.Now.TimeOfDay;
 
-            string dateAndTime = ""; ;
-            dateAndTime = month.ToString();
+            string dateAndTime = month.ToString();
             dateAndTime = dateAndTime + ":" + day.ToString();
             dateAndTime += ", ";
             dateAndTime += timeOfDay.ToString();
@@ -165,22 +164,22 @@ namespace RenmeTix
 
         public static bool IsDebugLoggingEnabled()
         {
-            RegistryKey m_rkLocalMachine = Registry.LocalMachine;
-            RegistryKey m_rkLocalMachineSubKeyTrace = m_rkLocalMachine.OpenSubKey(McConstClass.TRACE_REG_KEY_FULL, RegistryKeyPermissionCheck.ReadSubTree);
+            RegistryKey rkLocalMachine = Registry.LocalMachine;
+            RegistryKey rkLocalMachineSubKeyTrace = rkLocalMachine.OpenSubKey(McConstClass.TRACE_REG_KEY_FULL, RegistryKeyPermissionCheck.ReadSubTree);
 
            // Check if Trace Reg key is existing
-           if (m_rkLocalMachineSubKeyTrace == null)
+           if (rkLocalMachineSubKeyTrace == null)
             {
-                m_rkLocalMachine.Close();
+                rkLocalMachine.Close();
                 return false;
             }
 
             // Get the debug key field value
-            int nTempLevel = (int)m_rkLocalMachineSubKeyTrace.GetValue("level", 0);
+            int nTempLevel = (int)rkLocalMachineSubKeyTrace.GetValue("level", 0);
 
             // close registry key
-            m_rkLocalMachineSubKeyTrace.Close();
-            m_rkLocalMachine.Close();
+            rkLocalMachineSubKeyTrace.Close();
+            rkLocalMachine.Close();
 
             if (nTempLevel == 0)
             {
@@ -192,22 +191,22 @@ namespace RenmeTix
 
         public static bool IsEWSDebugLoggingEnabled()
         {
-            RegistryKey m_rkLocalMachine = Registry.LocalMachine;
-            RegistryKey m_rkLocalMachineSubKeyTrace = m_rkLocalMachine.OpenSubKey(McConstClass.TRACE_REG_KEY_FULL, RegistryKeyPermissionCheck.ReadSubTree);
+            RegistryKey rkLocalMachine = Registry.LocalMachine;
+            RegistryKey rkLocalMachineSubKeyTrace = rkLocalMachine.OpenSubKey(McConstClass.TRACE_REG_KEY_FULL, RegistryKeyPermissionCheck.ReadSubTree);
 
             // Check if Trace Reg key is existing
-            if (m_rkLocalMachineSubKeyTrace == null)
+            if (rkLocalMachineSubKeyTrace == null)
             {
-                m_rkLocalMachine.Close();
+                rkLocalMachine.Close();
                 return false;
             }
 
             // Get the debug key field value
-            int nEWSDEbugLoggingLevel = (int)m_rkLocalMachineSubKeyTrace.GetValue("EWSdebug", 0);
+            int nEWSDEbugLoggingLevel = (int)rkLocalMachineSubKeyTrace.GetValue("EWSdebug", 0);
 
             // close registry key
-            m_rkLocalMachineSubKeyTrace.Close();
-            m_rkLocalMachine.Close();
+            rkLocalMachineSubKeyTrace.Close();
+            rkLocalMachine.Close();
 
             if (nEWSDEbugLoggingLevel == 0)
             {
@@ -219,35 +218,35 @@ namespace RenmeTix
 
         public static String GetMERPath()
         {
-            string m_strMerPath = null;
+            string strMerPath = null;
             try
             {
                 // Get the path of mer.dll from Trace reg key-merpath value
-                RegistryKey m_rkLocalMachine = Registry.LocalMachine;
-                RegistryKey m_rkLocalMachineSubKeyTrace = m_rkLocalMachine.OpenSubKey(McConstClass.TRACE_REG_KEY_FULL, RegistryKeyPermissionCheck.ReadSubTree);
+                RegistryKey rkLocalMachine = Registry.LocalMachine;
+                RegistryKey rkLocalMachineSubKeyTrace = rkLocalMachine.OpenSubKey(McConstClass.TRACE_REG_KEY_FULL, RegistryKeyPermissionCheck.ReadSubTree);
 
                 // Check if Trace Reg key is existing
-                if (m_rkLocalMachineSubKeyTrace == null)
+                if (rkLocalMachineSubKeyTrace == null)
                 {
                     //  Close the registry LocalMachine handle object
-                    m_rkLocalMachine.Close();
+                    rkLocalMachine.Close();
 
                     return "";
                 }
 
-                m_strMerPath = (string)m_rkLocalMachineSubKeyTrace.GetValue("merpath", "");
+                strMerPath = (string)rkLocalMachineSubKeyTrace.GetValue("merpath", "");
 
                 // close registry key
-                m_rkLocalMachineSubKeyTrace.Close();
+                rkLocalMachineSubKeyTrace.Close();
                 
                 //  Close the registry LocalMachine handle object
-                m_rkLocalMachine.Close();
+                rkLocalMachine.Close();
             }
             catch (Exception exception)
             {
                 ReportEvent(exception.Message.ToString());
             }
-            return m_strMerPath;
+            return strMerPath;
         }
 
         private static void ReportEvent(string strDescription)
@@ -305,8 +304,8 @@ namespace RenmeTix
 
                     if (bExists == true)
                     {
-                        FileIOPermission m_FilePermission = new FileIOPermission(FileIOPermissionAccess.Write, m_strLogFileFolderAlone);
-                        m_FilePermission.Demand();
+                        FileIOPermission filePermission = new FileIOPermission(FileIOPermissionAccess.Write, m_strLogFileFolderAlone);
+                        filePermission.Demand();
                         WriteToFile(debuglevel, strMsg, m_strLogFileFullPath);
 
                     }
